@@ -1,0 +1,95 @@
+using System.Diagnostics;
+using System.IO;
+using System.Security.Principal;
+using Lorrinia.App.Utilities;
+using VPNManager.WireGuard;
+
+namespace Lorrinia.App;
+
+class Program {
+    [STAThread]
+    static void Main(string[] args) {
+        Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+
+        if (WireGuardClient.ArgsCheck(args)) return;
+
+        if (args.Contains("--restart")) {
+            SingleInstanceAppLock.SendSocketCommand("Shutdown");
+            WaitForProcessTermination(15000);
+            TerminateOrphanedOpenVpn();
+        }
+
+        var loader = new SingleInstanceAppLock();
+        if (!loader.TryAcquireExclusiveLock(args)) return;
+
+        StartApplication(args);
+    }
+
+    static bool IsRunningAsAdmin() {
+        var identity = WindowsIdentity.GetCurrent();
+        var principal = new WindowsPrincipal(identity);
+        return principal.IsInRole(WindowsBuiltInRole.Administrator);
+    }
+
+    static void RestartAsAdmin(string[] args) {
+        string exePath = System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
+        if (string.IsNullOrEmpty(exePath))
+            return;
+
+        var startInfo = new ProcessStartInfo {
+            FileName = exePath,
+            Arguments = string.Join(" ", args),
+            UseShellExecute = true,
+            Verb = "runas"
+        };
+
+        try {
+            System.Diagnostics.Process.Start(startInfo);
+        } catch {
+        }
+    }
+    static void StartApplication(string[] args) {
+        try {
+            if (!IsRunningAsAdmin()) {
+                RestartAsAdmin(args);
+                return;
+            };
+            var app = new App();
+            app.InitializeComponent();
+            app.Run();
+        } catch (Exception e) {
+            var message = e.ToString();
+            var processDir = AppDomain.CurrentDomain.BaseDirectory;
+            File.WriteAllText(Path.Combine(processDir, $"Crash_{DateTime.Now:dd_MM_yyyy_hh_mm_ss}.log"), message);
+        }
+    }
+
+    static void TerminateOrphanedOpenVpn() {
+        try {
+            var processDir = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (var proc in System.Diagnostics.Process.GetProcessesByName("openvpn")) {
+                try {
+                    var path = proc.MainModule?.FileName;
+                    if (string.IsNullOrEmpty(path)) continue;
+                    if (!path.StartsWith(processDir, StringComparison.OrdinalIgnoreCase)) continue;
+                    proc.Kill();
+                    proc.WaitForExit(5000);
+                } catch { }
+            }
+        } catch { }
+    }
+
+    static void WaitForProcessTermination(int timeoutMilliseconds) {
+        try {
+            var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
+            foreach (var process in System.Diagnostics.Process.GetProcessesByName(currentProcess.ProcessName).Where(p => p.Id != currentProcess.Id)) {
+                try {
+                    if (!process.WaitForExit(timeoutMilliseconds))
+                        process.Kill();
+                } catch {
+                }
+            }
+        } catch {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Lorrinia.Entities.Enums
+{
+    /// <summary>
+    /// Tabs within the Settings page.
+    /// </summary>
+    public enum ApplicationSettingsPage
+    {
+        General,
+        Network,
+        Protocols
+    }
+}

@@ -1,0 +1,11 @@
+namespace Lorrinia.Entities.Enums
+{
+    /// <summary>
+    /// Protocols the client can connect with.
+    /// </summary>
+    public enum VpnProtocol
+    {
+        Wireguard,
+        OpenVPN
+    }
+}

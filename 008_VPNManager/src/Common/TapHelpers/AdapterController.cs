@@ -1,0 +1,102 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+
+namespace VPNManager.Common.TapHelpers
+{
+    public static class AdapterController
+    {
+        [DllImport("iphlpapi.dll", SetLastError = true)]
+        public static extern int ConvertInterfaceGuidToLuid([In()] ref Guid InterfaceGuid, out long InterfaceLuid);
+
+        public static readonly string TapAdapterName = "TAP-Windows Adapter V9";
+        public static readonly string WireguardAdapterName = "WireGuard Tunnel";
+        private static string WireguardAdapterTag;
+
+        // IANA interface type "propVirtual", not named in NetworkInterfaceType
+        private const NetworkInterfaceType PropVirtualInterfaceType = (NetworkInterfaceType)53;
+
+
+        public static void SetWireguardAdapterTag(string tag) => WireguardAdapterTag = tag;
+
+        public static long? GetInterfaceLuid(VpnProtocol protocol)
+        {
+            var adapterDescription = protocol switch
+            {
+                VpnProtocol.OpenVPN => TapAdapterName,
+                VpnProtocol.WireGuard => WireguardAdapterName,
+                _ => null
+            };
+
+            // Get the list of network interfaces
+            var adapter = NetworkInterface.GetAllNetworkInterfaces()
+                        .Where(a => a.NetworkInterfaceType == PropVirtualInterfaceType)
+                        .FirstOrDefault(a => a.Description == adapterDescription
+                            && (protocol != VpnProtocol.WireGuard || a.Name == WireguardAdapterTag));
+
+            if (adapter == null)
+                return null;
+
+            // Convert the NetworkInterface ID (GUID string) to a LUID
+            if (Guid.TryParse(adapter.Id, out var guid))
+            {
+                var result = ConvertInterfaceGuidToLuid(ref guid, out var luid);
+                if (result == 0)
+                    return luid;
+            }
+
+            return null;
+        }
+
+        internal static void PrepareOvpnAdapter(string ovpnFolderPath)
+        {
+            if (!isTapAdapterInstalled() && !CreateTapAdapter(ovpnFolderPath))
+            {
+                throw new FailedToCreateTapException();
+            }
+        }
+
+        #region private_methods
+
+        private static bool isTapAdapterInstalled()
+        {
+            try
+            {
+                return Array.Find(NetworkInterface.GetAllNetworkInterfaces()
+                    , (adapter) => (adapter.NetworkInterfaceType == PropVirtualInterfaceType) && (adapter.Description == TapAdapterName)) != null;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        private static bool CreateTapAdapter(string ovpnFolderPath)
+        {
+            var winVersion = GetWinVersion();
+            var processStartInfo = new ProcessStartInfo
+            {
+                FileName = Path.Combine(ovpnFolderPath, "tapinstall.exe"),
+                Arguments = $@"install driver\{winVersion}\OemVista.inf tap0901",
+                WorkingDirectory = Path.Combine(ovpnFolderPath),
+                CreateNoWindow = true,
+            };
+            var createTapProcess = new Process { StartInfo = processStartInfo };
+            createTapProcess.Start();
+            createTapProcess.WaitForExit();
+            return createTapProcess.ExitCode == 0;
+        }
+        #endregion
+
+        public static string GetWinVersion()
+        {
+            if (Environment.OSVersion.Version.Build >= 22000)
+                return "Win11";
+            return "Win10";
+        }
+    }
+}
