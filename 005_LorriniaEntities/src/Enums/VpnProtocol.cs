@@ -5,7 +5,7 @@ namespace Lorrinia.Entities.Enums
     /// </summary>
     public enum VpnProtocol
     {
-        Wireguard,
-        OpenVPN
+        WireGuard,
+        OpenVpn
     }
 }

@@ -10,7 +10,7 @@ public interface IVpnConfigService
 {
     Task<OpenVpnConfig> PrepareOpenVPNConfigAsync(SignInContext context, string networkId, string gatewayId, string filename);
     /// <summary>
-    /// Returns the config to use plus the unmodified raw text.
+    /// Returns the path of the written config file and the tunnel address it assigns.
     /// </summary>
-    Task<(string Config, string RawConfig)> PrepareWireGuardConfigAsync(SignInContext context, string networkId, string gatewayId, string filename);
+    Task<(string? filename, string? localIpAddress)> PrepareWireGuardConfigAsync(SignInContext context, string networkId, string gatewayId, string filename);
 }

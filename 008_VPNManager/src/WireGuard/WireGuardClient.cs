@@ -6,7 +6,6 @@ using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using VPNManager.Common;
-using VpnManager.Common;
 using VPNManager.Common.TapHelpers;
 using VPNManager.Common.Utils;
 using VPNManager.OpenVpn.Exceptions;

@@ -60,6 +60,24 @@ namespace VPNManager.Common.TapHelpers
             }
         }
 
+        // Removes the named TAP adapter with tapctl.exe from the OpenVPN folder; failures are ignored.
+        public static void DeleteTapAdapter(string ovpnFolderPath, string adapterName)
+        {
+            try
+            {
+                var processStartInfo = new ProcessStartInfo
+                {
+                    FileName = Path.Combine(ovpnFolderPath, "tapctl.exe"),
+                    Arguments = $"delete \"{adapterName}\"",
+                    WorkingDirectory = ovpnFolderPath,
+                    CreateNoWindow = true,
+                };
+                using var deleteTapProcess = Process.Start(processStartInfo);
+                deleteTapProcess?.WaitForExit();
+            }
+            catch { }
+        }
+
         #region private_methods
 
         private static bool isTapAdapterInstalled()

@@ -46,6 +46,8 @@ namespace VPNManager.Common.Utils.Sockets
                 AllowedTcpPorts = new() { (ushort)endpoint.Port },
 
             };
+            _wireGuardClient = new WireGuardClient(new WireGuardConfig(_wgConfigPath), parameters.AppName, parameters.CurrentDomainFolder);
+            _wireGuardClient.StateReceived += VpnClient_StateReceived;
             _killswitchManager = new(_wireGuardClient, _openVpnClient, firewallParams);
         }
 
@@ -283,14 +285,14 @@ namespace VPNManager.Common.Utils.Sockets
                     break;
 
                 case "VPN PARAMETERS":
-                    if (message.Value is KillswitchWhitelist vpnParams)
+                    if (message.Value is JsonElement vpnParamsJson && JsonSerializer.Deserialize<KillswitchWhitelist>(vpnParamsJson) is KillswitchWhitelist vpnParams)
                     {
                         _killswitchManager.SetVpnParameters(vpnParams);
                     }
                     break;
 
                 case "VPN IP":
-                    if (message.Value is string ipString && IPAddress.TryParse(ipString, out _))
+                    if (message.Value?.ToString() is string ipString && IPAddress.TryParse(ipString, out _))
                     {
                         _killswitchManager.SetVpnIpAddress(ipString);
                     }

@@ -1,0 +1,7 @@
+namespace VPNManager.Common
+{
+    public interface ILogger
+    {
+        void Log(string message, string? fileName = null);
+    }
+}

@@ -1,0 +1,4 @@
+namespace VPNManager.Common.TapHelpers
+{
+    public enum VpnProtocol { OpenVPN, WireGuard }
+}

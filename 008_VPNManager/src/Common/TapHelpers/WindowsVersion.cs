@@ -1,0 +1,4 @@
+namespace VPNManager.Common.TapHelpers
+{
+    public enum WindowsVersion { Unsupported, Seven, Eight, EightOne, Ten }
+}

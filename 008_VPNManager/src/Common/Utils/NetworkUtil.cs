@@ -1,0 +1,31 @@
+using System.Diagnostics;
+
+namespace VPNManager.Common.Utils
+{
+    public static class NetworkUtil
+    {
+        // Resets Winsock and the TCP/IP stack and flushes the DNS cache; throws when a step fails.
+        public static void ResetNetworkSettings()
+        {
+            Run("netsh", "winsock reset");
+            Run("netsh", "int ip reset");
+            Run("ipconfig", "/flushdns");
+        }
+
+        private static void Run(string fileName, string arguments)
+        {
+            using var process = Process.Start(new ProcessStartInfo
+            {
+                FileName = fileName,
+                Arguments = arguments,
+                UseShellExecute = false,
+                CreateNoWindow = true,
+            }) ?? throw new InvalidOperationException($"{fileName} did not start");
+            process.WaitForExit();
+            if (process.ExitCode != 0)
+            {
+                throw new InvalidOperationException($"{fileName} {arguments} exited with {process.ExitCode}");
+            }
+        }
+    }
+}

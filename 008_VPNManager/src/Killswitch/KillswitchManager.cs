@@ -1,0 +1,129 @@
+using System.Diagnostics;
+using VPNManager.OpenVpn;
+using VPNManager.WireGuard;
+
+namespace VPNManager.Killswitch
+{
+    // Windows Firewall kill switch: outbound traffic is blocked by policy and only the rules named
+    // RuleName (loopback, the allowed apps and TCP ports, IKEv2, DHCP, the VPN server and the tunnel
+    // address) let traffic out. Disable deletes those rules and allows outbound traffic again.
+    public class KillswitchManager
+    {
+        private const string RuleName = "VPNManager Killswitch";
+
+        private readonly FirewallParams _firewallParams;
+        private readonly object _lock = new object();
+        private KillswitchWhitelist? _whitelist;
+        private string? _vpnIpAddress;
+        private bool _enabled;
+
+        public KillswitchManager(WireGuardClient? wireGuardClient, OpenVpnClient openVpnClient, FirewallParams firewallParams)
+        {
+            _firewallParams = firewallParams;
+        }
+
+        public void Enable(KillswitchWhitelist whitelist)
+        {
+            lock (_lock)
+            {
+                _whitelist = whitelist;
+                _enabled = true;
+                ApplyRules();
+            }
+        }
+
+        public void Disable()
+        {
+            lock (_lock)
+            {
+                _enabled = false;
+                DeleteRules();
+                Netsh("advfirewall set allprofiles firewallpolicy blockinbound,allowoutbound");
+            }
+        }
+
+        public void SetVpnParameters(KillswitchWhitelist whitelist)
+        {
+            lock (_lock)
+            {
+                _whitelist = whitelist;
+                if (_enabled)
+                {
+                    ApplyRules();
+                }
+            }
+        }
+
+        public void SetVpnIpAddress(string ipAddress)
+        {
+            lock (_lock)
+            {
+                _vpnIpAddress = ipAddress;
+                if (_enabled)
+                {
+                    ApplyRules();
+                }
+            }
+        }
+
+        private void ApplyRules()
+        {
+            DeleteRules();
+            AddRule("remoteip=127.0.0.0/8");
+            AddRule("protocol=UDP localport=68 remoteport=67");
+            foreach (var app in _firewallParams.AllowedApps)
+            {
+                AddRule($"program=\"{app}\"");
+            }
+            foreach (var port in _firewallParams.AllowedTcpPorts)
+            {
+                AddRule($"protocol=TCP localport={port}");
+            }
+            if (_firewallParams.AllowIKEv2)
+            {
+                AddRule("protocol=UDP remoteport=500,4500");
+                AddRule("protocol=50");
+            }
+            if (!string.IsNullOrEmpty(_whitelist?.ServerIp))
+            {
+                var transport = string.IsNullOrEmpty(_whitelist.Transport) ? "" : $" protocol={_whitelist.Transport.ToUpperInvariant()}";
+                var port = string.IsNullOrEmpty(transport) || _whitelist.ServerPort is null ? "" : $" remoteport={_whitelist.ServerPort}";
+                AddRule($"remoteip={_whitelist.ServerIp}{transport}{port}");
+            }
+            if (!string.IsNullOrEmpty(_vpnIpAddress))
+            {
+                AddRule($"localip={_vpnIpAddress}");
+            }
+            Netsh("advfirewall set allprofiles firewallpolicy blockinbound,blockoutbound");
+        }
+
+        private static void AddRule(string condition) =>
+            Netsh($"advfirewall firewall add rule name=\"{RuleName}\" dir=out action=allow {condition}");
+
+        // netsh fails when no rule has the name, which only means there is nothing to delete.
+        private static void DeleteRules()
+        {
+            try
+            {
+                Netsh($"advfirewall firewall delete rule name=\"{RuleName}\"");
+            }
+            catch (InvalidOperationException) { }
+        }
+
+        private static void Netsh(string arguments)
+        {
+            using var process = Process.Start(new ProcessStartInfo
+            {
+                FileName = "netsh",
+                Arguments = arguments,
+                UseShellExecute = false,
+                CreateNoWindow = true,
+            }) ?? throw new InvalidOperationException("netsh did not start");
+            process.WaitForExit();
+            if (process.ExitCode != 0)
+            {
+                throw new InvalidOperationException($"netsh {arguments} exited with {process.ExitCode}");
+            }
+        }
+    }
+}
