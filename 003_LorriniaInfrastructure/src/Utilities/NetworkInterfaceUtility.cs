@@ -151,10 +151,10 @@ namespace Lorrinia.Infrastructure.Utilities
       return GetFallbackNetworkInterface();
     }
 
-    public static NetworkInterface? FindVpnAdapter(VpnProtocol protocol, bool optionalUp = false)
+    public static NetworkInterface? FindVpnAdapter(this VpnProtocol protocol, bool ignoreStatus = false)
     {
       return NetworkInterface.GetAllNetworkInterfaces()
-          .Where(i => i.OperationalStatus == OperationalStatus.Up | optionalUp)
+          .Where(i => i.OperationalStatus == OperationalStatus.Up | ignoreStatus)
           .Where(i => i.NetworkInterfaceType == VirtualInterfaceType)
           .FirstOrDefault(i => protocol switch
           {

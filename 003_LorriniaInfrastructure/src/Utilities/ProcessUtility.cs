@@ -65,7 +65,7 @@ namespace Lorrinia.Infrastructure.Utilities
 
     public static void TerminateByName(string name)
     {
-      var processes = Process.GetProcessesByName(name);
+      var processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(name));
 
       foreach (var p in processes)
       {

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Lorrinia.Entities.DTOs;
 using System.Text.Json;
-using Lorrinia.Entities.Exceptions;
 using CredentialManagement;
 
 namespace Lorrinia.Infrastructure.Utilities;

@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CredentialManagement;
-using VpnManager;
 using Lorrinia.Entities.DTOs.Networks;
 using Lorrinia.Entities.Models;
 using Lorrinia.Entities.Models.Network;

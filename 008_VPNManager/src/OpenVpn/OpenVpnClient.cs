@@ -17,6 +17,7 @@ namespace VPNManager.OpenVpn
     public class OpenVpnClient : VpnClient<OpenVpnConfig>
     {
         private readonly object _lock = new object();
+        private readonly object _writerLock = new object();
         private readonly string _openVpnFolder;
         private readonly string _openVpnExePath;
         private readonly string _applicationName;
@@ -38,23 +39,7 @@ namespace VPNManager.OpenVpn
 
             set
             {
-                lock (_lock)
-                {
-                    // While stopping, active states from openvpn cannot turn the teardown back
-                    // into a connection.
-                    if (_stopping && value.IsActive())
-                    {
-                        return;
-                    }
-
-                    if (_state == value)
-                    {
-                        return;
-                    }
-                    _state = value;
-                }
-                Log($"State: {value}");
-                StateReceived?.Invoke(this, value);
+                SetState(value, null);
             }
         }
 
@@ -185,7 +170,7 @@ namespace VPNManager.OpenVpn
                 }
 
                 using var reader = new StreamReader(management.GetStream());
-                lock (_lock)
+                lock (_writerLock)
                 {
                     _management = management;
                     _managementWriter = new StreamWriter(management.GetStream()) { AutoFlush = true, NewLine = "\n" };
@@ -218,7 +203,7 @@ namespace VPNManager.OpenVpn
             }
             finally
             {
-                lock (_lock)
+                lock (_writerLock)
                 {
                     if (_management == management)
                     {
@@ -238,7 +223,7 @@ namespace VPNManager.OpenVpn
                 var fields = line.Substring(7).Split(',');
                 if (fields.Length > 1 && Enum.TryParse<VpnState>(fields[1], out var state))
                 {
-                    State = state;
+                    SetState(state, process);
                 }
             }
             else if (line.StartsWith(">BYTECOUNT:"))
@@ -284,18 +269,46 @@ namespace VPNManager.OpenVpn
             _ = Task.Run(() => StopProcess(process, ExitTimeoutMs));
         }
 
-        private void OnProcessExited(Process process)
+        // A state from an openvpn that has already exited (source no longer the current process)
+        // is dropped, so it cannot follow DISCONNECTED.
+        private void SetState(VpnState value, Process? source)
         {
-            if (process != _process)
-            {
-                return;
-            }
-            if (!_stopping)
-            {
-                Log($"openvpn exited with code {process.ExitCode}");
-            }
             lock (_lock)
             {
+                if (source != null && source != _process)
+                {
+                    return;
+                }
+
+                // While stopping, active states from openvpn cannot turn the teardown back into a
+                // connection.
+                if (_stopping && value.IsActive())
+                {
+                    return;
+                }
+
+                if (_state == value)
+                {
+                    return;
+                }
+                _state = value;
+            }
+            Log($"State: {value}");
+            StateReceived?.Invoke(this, value);
+        }
+
+        private void OnProcessExited(Process process)
+        {
+            lock (_lock)
+            {
+                if (process != _process)
+                {
+                    return;
+                }
+                if (!_stopping)
+                {
+                    Log($"openvpn exited with code {process.ExitCode}");
+                }
                 _stopping = false;
                 _process = null;
             }
@@ -323,7 +336,7 @@ namespace VPNManager.OpenVpn
 
         private void SendCommand(string command)
         {
-            lock (_lock)
+            lock (_writerLock)
             {
                 try
                 {

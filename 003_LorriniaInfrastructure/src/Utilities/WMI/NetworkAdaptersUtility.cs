@@ -32,7 +32,7 @@ public static class NetworkAdaptersUtility
             NetworkAdapterInfo anInfo = new() {
                 Name = wmiClass["Name"].Value?.ToString() ?? string.Empty,
                 NetConnectionID = wmiClass["NetConnectionID"].Value?.ToString() ?? string.Empty,
-                NetConnectionStatus = (Entities.Enums.NetConnectionStatus)(wmiClass["NetConnectionStatus"].Value ?? 0)
+                NetConnectionStatus = (Entities.Enums.NetConnectionStatus)Convert.ToInt32(wmiClass["NetConnectionStatus"].Value ?? 0)
             };
 
             list.Add(anInfo);
