@@ -230,7 +230,7 @@ public partial class App: System.Windows.Application {
     }
 
     private void OnCloseClick(object? sender, System.EventArgs e) {
-        if (ServiceLocator.GetAuthService().State == AuthState.SignedOut) {
+        if (ServiceLocator.GetAuthService().State == AuthState.None) {
             ViewModelLocator.Instance.AppViewModel.Shutdown();
         } else {
             Dispatcher.Invoke(() => {

@@ -34,12 +34,12 @@ namespace Lorrinia.Services
             {
                 SetCurrentContext(bannerContext);
             }
-            else if (CurrentBannerContext.BannerType == BannerType.Reconnecting && bannerContext.BannerType == BannerType.Inform)
+            else if (CurrentBannerContext.BannerType == BannerType.Reconnecting && bannerContext.BannerType == BannerType.Update)
             {                
                 CloseBanner();
                 SetCurrentContext(bannerContext);
             }
-            else if (bannerContext.BannerType == BannerType.Error)
+            else if (bannerContext.BannerType == BannerType.KillSwitch)
             {
                 // An error replaces any current banner, including another error.
                 CloseBanner();

@@ -1,4 +1,3 @@
-using H.Firewall.NET;
 using Microsoft.Win32;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -8,10 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using Lorrinia.Entities.DTOs;
-using Lorrinia.Entities.DTOs.Api;
 using Lorrinia.Entities.DTOs.Dpc;
-using Lorrinia.Entities.DTOs.Update;
-using Lorrinia.Entities.DTOs.Vpn;
 using Lorrinia.Entities.Enums;
 using Lorrinia.Entities.Extensions;
 using Lorrinia.Entities.Interfaces;
@@ -22,7 +18,6 @@ using Lorrinia.Infrastructure.Extensions;
 using Lorrinia.Infrastructure.Helpers;
 using Lorrinia.Infrastructure.Repositories;
 using Lorrinia.Infrastructure.Utilities;
-using Lorrinia.Infrastructure.Utilities.Enums;
 using Lorrinia.Infrastructure.Utilities.WMI;
 using Lorrinia.SharedResources.Strings;
 
@@ -146,7 +141,7 @@ namespace Lorrinia.Services
             mainContext.Title = "TitleActiveDirectoryAssociation";
             success &= PerformCheck(CheckActiveDirectory, mainContext, success, dpcErrors);
 
-            SetDpcStatus(checkTimestamp.ToUnixTimeMilliseconds(), signInContext, success ? DpcStatus.Success : DpcStatus.Error, dpcErrors);
+            SetDpcStatus(checkTimestamp.ToUnixTimeMilliseconds(), signInContext, success ? DpcStatus.Healthy : DpcStatus.Unhealthy, dpcErrors);
 
             return success;
         }

@@ -645,7 +645,7 @@ public class NetworksService : INetworksService, INotifyPropertyChanged, IReleas
 
     private void OnInternetConnectionStateChanged(object? sender, bool e)
     {
-        if (_authService.State == AuthState.Idle)
+        if (_authService.State == AuthState.None)
             return;
 
         // Retries the full load only when the connection comes back and the last load failed.

@@ -58,7 +58,7 @@ namespace Lorrinia.Services
                 _notificationsQueue.Clear();
             }
 
-            var isNetworkFailure = notificationContext.Type == NotificationType.NetworkFailure;
+            var isNetworkFailure = notificationContext.Type == NotificationType.NetworkError;
             // A network-down notice always passes; any other notice is discarded, not deferred,
             // when the connection check fails.
             var canShowNotification = isNetworkFailure || await _networkMonitoringService.CheckInternetConnectionAsync(false);
@@ -155,7 +155,7 @@ namespace Lorrinia.Services
                 {
                     ColoredTitle = NotificationText.GetText("NetworkDownTitle"),
                     Message = NotificationText.GetText("NetworkDownMessage"),
-                    Type = NotificationType.NetworkFailure,
+                    Type = NotificationType.NetworkError,
                     CancellationToken = _networkNotificationCts.Token
                 });
             }

@@ -386,7 +386,7 @@ public class SocketService : ISocketService
 
             // auto-launch VPN if it's set to ON
             var vpnService = ServiceLocator.GetVpnService();
-            if (vpnService.State == ConnectionState.On)
+            if (vpnService.State == ConnectionState.Connected)
             {
                 vpnService.CreateActiveSessionAsync() ; //fire-and-forget
             }
@@ -457,11 +457,11 @@ public class SocketService : ISocketService
             }
             else if (message.Contains("USER_DELETE"))
             {
-                _authService.SignOutSocketCallback(SignOutEvent.USER_DELETED);
+                _authService.SignOutSocketCallback(SignOutEvent.UserDeleted);
             }
             else if (message.Contains("DEVICE_DELETE"))
             {
-                _authService.SignOutSocketCallback(SignOutEvent.DEVICE_DELETED);
+                _authService.SignOutSocketCallback(SignOutEvent.DeviceDeleted);
             }
             else if (message.Contains("REMOVE_GATEWAY_ACCESS"))
             {
@@ -584,8 +584,8 @@ public class SocketService : ISocketService
     {
         // force sign-in when there's a limit
         _authService.SignOutSocketCallback(hasLimit
-            ? SignOutEvent.AUTO_SIGN_OUT
-            : SignOutEvent.SIGN_OUT);
+            ? SignOutEvent.SignOutWithLimit
+            : SignOutEvent.SignOut);
 
         // The auth callback runs first, then the socket closes without scheduling a reconnect.
         Disconnect();

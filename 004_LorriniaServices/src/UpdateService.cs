@@ -85,7 +85,7 @@ public class UpdateService : IUpdateService
         {
             Title = NotificationText.GetText("UpdateTitle") ?? string.Empty,
             Message = NotificationText.GetText("UpdateMessage")?.Replace("{version}", SetupVersion?.ToString() ?? string.Empty) ?? string.Empty,
-            BannerType = BannerType.UpdateBanner,
+            BannerType = BannerType.Update,
             PrimaryButtonMessage = _isUpdateRunning ? (NotificationText.GetText("UpdateDownloadingContent") ?? string.Empty) : (NotificationText.GetText("UpdateDownloadContent") ?? string.Empty),
             ProcessingMessage = string.Empty,
             IsProcessing = _isUpdateRunning,
@@ -118,12 +118,12 @@ public class UpdateService : IUpdateService
             {
                 TitleList = new List<string> { "New version has been installed!" },
                 Message = $"Version {CurrentVersion} is ready to be used.",
-                Type = NotificationType.SuccessNotification
+                Type = NotificationType.Success
             });
         }
 
         // If no user is logged in or override is off → perform initial check
-        if (_authService.State == AuthState.Unauthenticated || !_configurationService.AutomaticUpdates)
+        if (_authService.State == AuthState.None || !_configurationService.AutomaticUpdates)
         {
             await Initialize();
         }
@@ -149,7 +149,7 @@ public class UpdateService : IUpdateService
                 {
                     TitleList = new List<string> { NotificationText.GetText("NewVersionAvailableMessage") },
                     Message = NotificationText.GetText("UpdateMessage")?.Replace("{version}", SetupVersion?.ToString() ?? string.Empty) ?? string.Empty,
-                    Type = NotificationType.NormalNotification,
+                    Type = NotificationType.Warning,
                     CancellationToken = _notificationCancellationTokenSource.Token,
                     ButtonCommand = new RelayCommand(() => Update())
                 };
@@ -157,8 +157,8 @@ public class UpdateService : IUpdateService
                 _notificationService.SendNotification(_notificationContext);
             }
         }
-        else if (_configurationService.AgentUpdateType == AgentUpdateType.ENFORCE_UPDATE
-                 || _configurationService.AutomaticUpdates || _authService.State == AuthState.Unauthenticated)
+        else if (_configurationService.AgentUpdateType == AgentUpdateType.AUTOMATIC_SILENT
+                 || _configurationService.AutomaticUpdates || _authService.State == AuthState.None)
         {
             // Enforce update behavior: silent
             RunSilentUpdate();

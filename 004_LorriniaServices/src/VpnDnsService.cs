@@ -193,7 +193,7 @@ namespace Lorrinia.Services
         {
             // ignoreStatus lets an adapter that is already down after a disconnect still be found
             // and reset.
-            var openVpnAdapter = VpnProtocol.OpenVPN.FindVpnAdapter(ignoreStatus: true);
+            var openVpnAdapter = VpnProtocol.OpenVpn.FindVpnAdapter(ignoreStatus: true);
             if (openVpnAdapter != null)
             {
                 await ResetAdapterDns(openVpnAdapter);

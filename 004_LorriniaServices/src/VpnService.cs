@@ -285,7 +285,7 @@ namespace Lorrinia.Services
             {
                 return;
             }
-            if (authState == AuthState.Authenticated)
+            if (authState == AuthState.Ok)
             {
                 // With Always-On on, the reconnect is left to AlwaysOnActionRequired.
                 if(_configurationService.AlwaysOnVpn)
@@ -722,8 +722,8 @@ namespace Lorrinia.Services
                             deviceId: OperatingSystemDataUtility.GetOsData()?.SerialNumber,
                             deviceModel: "DESKTOP",
                             deviceOsName: "WINDOWS",
-                            deviceOsVersion: OperatingSystemDataUtility.GetOsData()?.Hostname,
-                            deviceOsArch: OperatingSystemDataUtility.GetOsData()?.Version,
+                            deviceOsVersion: OperatingSystemDataUtility.GetOsData()?.Version,
+                            deviceOsArch: ApplicationConstants.Architecture.ToString(),
                             deviceSource: "AGENT",
                             deviceAgentVersion: ApplicationConstants.Version.ToString(),
                             networkId: CurrentNetwork?.Id.ToString(),
@@ -2044,7 +2044,7 @@ namespace Lorrinia.Services
                 Title = NotificationText.GetText("KillSwitchReconnectTitle") ?? string.Empty,
                 Message = NotificationText.GetText("KillSwitchReconnectMessage")?.Replace("<br>", Environment.NewLine) ?? string.Empty,
                 ProcessingMessage = NotificationText.GetText("KillSwitchReconnectProcessingMessage"),
-                DisplayScope = [ApplicationPage.Connect],
+                DisplayScope = [ApplicationPage.Home],
                 CancellationToken = _reconnectingBannerCts.Token
             });
         }
@@ -2085,7 +2085,7 @@ namespace Lorrinia.Services
                         // off, the user is signed out, or the state has left Disconnected.
                         await Task.Delay(TimeSpan.FromSeconds(NoNetworkPollSeconds), cts.Token);
                         if (!_configurationService.AlwaysOnVpn
-                            || _authService.State != AuthState.Authenticated
+                            || _authService.State != AuthState.Ok
                             || State != ConnectionState.Disconnected)
                         {
                             return;

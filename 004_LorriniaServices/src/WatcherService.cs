@@ -49,7 +49,7 @@ public class WatcherService(ILogger logger)
       if (!process.WaitForExit(20000))
       {
         process.Kill();
-        throw new TimeoutException("Watcher process did not start within the expected time.");
+        throw new System.TimeoutException("Watcher process did not start within the expected time.");
       }
 
       StartMonitoring();

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using Microsoft.Extensions.DependencyInjection;
 using Lorrinia.Entities.Services;
-using Lorrinia.Entities.Constants;
 using Lorrinia.Services;
 using Lorrinia.Entities.Enums;
 using Lorrinia.Entities.EventArgs;
@@ -50,7 +49,7 @@ namespace Lorrinia.App.Settings
 
         private void OnAuthStateChanged(object? sender, AuthStateChangedEventArgs eventArgs)
         {
-            if (eventArgs.State == AuthState.LoggedOut)
+            if (eventArgs.State == AuthState.None)
             {
                 // Cleared first so that a save already past its delay returns early instead of
                 // writing after sign-out.
@@ -64,7 +63,7 @@ namespace Lorrinia.App.Settings
                     _cancellationTokenSource = new CancellationTokenSource();
                 }
             }
-            else if (eventArgs.State == AuthState.LoggedInStable)
+            else if (eventArgs.State == AuthState.Ok)
             {
                 // The flag is set after the load and before the save, because SaveSettings does
                 // nothing until it is true. Saving here writes the loaded values back at once.

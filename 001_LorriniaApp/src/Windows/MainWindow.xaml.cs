@@ -9,7 +9,6 @@ using Lorrinia.Entities.Enums;
 using Lorrinia.Entities.EventArgs;
 using Lorrinia.Services;
 using Lorrinia.ViewModels.Common;
-using Lorrinia.ViewModels.Pages;
 namespace Lorrinia.App.Windows;
 
 /// <summary>
@@ -80,14 +79,11 @@ public partial class MainWindow : Window
     private void OnLoaded(object sender, RoutedEventArgs e) {
         var state = ServiceLocator.GetAuthService().State;
         switch(state) {
-            case AuthState.SignedIn:
-                ViewModelLocator.Instance.AppViewModel.GoToPage(ApplicationPage.Connect);
-                break;
-            case AuthState.Reconnecting:
-                ViewModelLocator.Instance.AppViewModel.GoToPage(ApplicationPage.Reconnecting);
+            case AuthState.Ok:
+                ViewModelLocator.Instance.AppViewModel.GoToPage(ApplicationPage.Home);
                 break;
             default:
-                ViewModelLocator.Instance.AppViewModel.GoToPage(ApplicationPage.SignIn);
+                ViewModelLocator.Instance.AppViewModel.GoToPage(ApplicationPage.Login);
                 break;
         }
     }

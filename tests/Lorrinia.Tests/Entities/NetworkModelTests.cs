@@ -58,7 +58,7 @@ public class NetworkModelTests
              "macAddresses":[{"macAddress":"AABBCCDDEEFF","value":true}],
              "ssids":{"hasInPlan":true,"canUserChange":true,"value":["Home"]},
              "windowsConfiguration":{"defaultProtocol":{"hasInPlan":true,"value":true,"canUserChange":false}},
-             "protocolTypes":[{"name":"WIREGUARD","value":"true"}]}
+             "protocolTypes":[{"name":"WIREGUARD","value":"WireGuard"}]}
             """;
 
         var config = JsonSerializer.Deserialize<UserConfigResponse>(json)!;

@@ -1,0 +1,144 @@
+using Lorrinia.Entities.DTOs;
+using Lorrinia.Entities.DTOs.Auth;
+using Lorrinia.Entities.DTOs.Auth.UserConfig;
+using Lorrinia.Entities.Enums;
+using Lorrinia.Entities.Interfaces;
+using Lorrinia.Entities.Services;
+using Lorrinia.Services;
+
+namespace Lorrinia.Tests.Services;
+
+public class ConfigurationServiceTests
+{
+    private static UserConfigurableFeature Feature(bool inPlan, bool userMayChange, bool value) =>
+        new() { HasInPlan = inPlan, CanUserChange = userMayChange, Value = value };
+
+    [Fact]
+    public void ServerValueWinsWhereLocked_FeatureOutsideThePlanIsOff_UserValueElsewhere()
+    {
+        var config = new ConfigurationService();
+        config.LoadSettings(new UserConfigResponse
+        {
+            AlwaysOnVPN = Feature(true, true, false),
+            ConnectOnLaunch = Feature(true, false, true),
+            ConnectDisconnectNotification = Feature(false, true, true),
+            ProtocolTypes = [new NameValueType { Name = "OPENVPN" }, new NameValueType { Name = "WIREGUARD" }]
+        });
+        config.LoadSettings(alwaysOnVpn: true, automaticWiFiSecurity: false, trustedWiFiNetworks: false, connectOnLaunch: false,
+            notifications: true, automaticUpdates: false, crashReport: false, useVpnDns: false, vpnProtocol: "\"Default\"");
+
+        Assert.True(config.AlwaysOnVpn);
+        Assert.True(config.ConnectOnLaunch);
+        Assert.False(config.Notifications);
+        Assert.Equal(VpnProtocol.OpenVpn, config.VpnProtocol);
+    }
+
+    [Fact]
+    public void ProtocolParsesStoredNamesIgnoringCase_AndTheAdminLockWins()
+    {
+        var config = new ConfigurationService();
+        var changes = new List<VpnProtocol>();
+        config.ProtocolChanged += (_, protocol) => changes.Add(protocol);
+
+        config.LoadSettings(false, false, false, false, false, false, false, false, "OpenVPN");
+        config.LoadSettings(new UserConfigResponse
+        {
+            WindowsConfig = new PlatformConfiguration { DefaultProtocol = Feature(true, false, true) },
+            ProtocolTypes = [new NameValueType { Name = "WIREGUARD" }]
+        });
+
+        Assert.True(config.IsProtocolLockedByAdmin);
+        Assert.Equal(VpnProtocol.WireGuard, config.VpnProtocol);
+        Assert.Equal([VpnProtocol.OpenVpn, VpnProtocol.WireGuard], changes);
+    }
+
+    [Fact]
+    public void AlwaysOnChangesAreAnnounced_AndReleaseDropsThePolicy()
+    {
+        var config = new ConfigurationService();
+        var alwaysOn = new List<string>();
+        config.AlwaysOnParametersChanged += (_, name) => alwaysOn.Add(name);
+        config.LoadSettings(new UserConfigResponse { AlwaysOnVPN = Feature(true, false, true) });
+
+        config.AlwaysOnVpn = false;
+        config.Release();
+
+        Assert.Equal([nameof(IConfigurationService.AlwaysOnVpn), nameof(IConfigurationService.AlwaysOnVpn)], alwaysOn);
+        Assert.False(config.AlwaysOnVpn);
+    }
+}
+
+public class BannerServiceTests
+{
+    private static BannerContext Banner(BannerType type, CancellationToken? token = null) => new() { BannerType = type, CancellationToken = token };
+
+    [Fact]
+    public void UpdateReplacesReconnecting_KillSwitchReplacesAny_OthersWait_TokenCloses()
+    {
+        var banners = new BannerService();
+        var reconnecting = Banner(BannerType.Reconnecting);
+        var update = Banner(BannerType.Update);
+        using var cts = new CancellationTokenSource();
+        var killSwitch = Banner(BannerType.KillSwitch, cts.Token);
+
+        banners.OpenBanner(reconnecting);
+        banners.OpenBanner(update);
+        Assert.Same(update, banners.CurrentBannerContext);
+
+        banners.OpenBanner(reconnecting);
+        Assert.Same(update, banners.CurrentBannerContext);
+
+        banners.OpenBanner(killSwitch);
+        Assert.Same(killSwitch, banners.CurrentBannerContext);
+
+        cts.Cancel();
+        Assert.Null(banners.CurrentBannerContext);
+    }
+}
+
+public class NotificationServiceTests
+{
+    private sealed class Connectivity(bool online) : INetworkMonitoringService
+    {
+        public event EventHandler<bool>? InternetConnectionStateChaged;
+        public event EventHandler? NetworkPathChanged { add { } remove { } }
+        public IReadOnlyList<string> ProbeHosts => [];
+        public void StartMonitoring() { }
+        public void StopMonitoring() { }
+        public Task<bool> CheckInternetConnectionAsync(bool useCache = false) => Task.FromResult(online);
+        public void GoOffline() => InternetConnectionStateChaged?.Invoke(this, false);
+    }
+
+    private static NotificationContext Notice(string message) => new() { Message = message, Type = NotificationType.Warning };
+
+    [Fact]
+    public async Task OfflineOnlyTheNetworkDownNoticeShows()
+    {
+        var connectivity = new Connectivity(online: false);
+        var notifications = new NotificationService(connectivity);
+        var raised = new List<INotificationContext>();
+        notifications.NotificationRaised += (_, n) => raised.Add(n);
+
+        notifications.SendNotification(Notice("dropped"));
+        connectivity.GoOffline();
+        await Task.Delay(100);
+
+        Assert.Equal(NotificationType.NetworkError, Assert.Single(raised).Type);
+    }
+
+    [Fact]
+    public async Task FiveWaitingNoticesAreDroppedWhenASixthArrives()
+    {
+        var notifications = new NotificationService(new Connectivity(online: true));
+        var raised = new List<string?>();
+        var second = new TaskCompletionSource();
+        notifications.NotificationRaised += (_, n) => { raised.Add(n.Message); if (raised.Count == 2) second.TrySetResult(); };
+
+        foreach (var message in new[] { "shown", "b", "c", "d", "e", "f", "last" })
+            notifications.SendNotification(Notice(message));
+        notifications.OnNotificationClosedByUser();
+        await second.Task.WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.Equal(["shown", "last"], raised);
+    }
+}
