@@ -24,6 +24,6 @@ public class HomeViewModel : BaseViewModel
         NetworksService = networksService;
         VpnService = vpnService;
         IpService = ipService;
-        ConnectDisconnectCommand = new RelayCommand(() => NetworksService.ConnectDisconnectNetwork());
+        ConnectDisconnectCommand = new RelayCommand(() => NetworksService.ConnectDisconnectNetwork(NetworksService.SelectedNetwork));
     }
 }
