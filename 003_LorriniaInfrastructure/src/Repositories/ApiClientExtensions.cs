@@ -1,5 +1,6 @@
 using Lorrinia.Entities.DTOs;
 using Lorrinia.Entities.Services;
+using Lorrinia.Infrastructure.Utilities;
 
 namespace Lorrinia.Infrastructure.Repositories;
 
@@ -19,7 +20,7 @@ internal static class ApiClientExtensions
         try
         {
             using var response = await client.SendAsync(cancellationToken);
-            return response.IsSuccessStatusCode ? (await response.Content.ReadAsStringAsync()).Trim() : null;
+            return response.IsSuccessStatusCode ? (await JsonDeserializer.DeserializeToStringAsync(response))?.Trim() : null;
         }
         catch (Exception)
         {

@@ -11,7 +11,7 @@ public class NetworkModelTests
     private static Gateway Gw(string id, long? rtt, GatewayStatus status = GatewayStatus.ACTIVE, string ip = "127.0.0.1") =>
         new() { Id = id, PublicIp = ip, Status = status, RoundtripTime = rtt };
 
-    private static NetworkModel Model(params Gateway[] gateways)
+    internal static NetworkModel Model(params Gateway[] gateways)
     {
         var model = new NetworkModel(new Network { Name = "Office" });
         foreach (var gateway in gateways) model.Gateways.Add(gateway);

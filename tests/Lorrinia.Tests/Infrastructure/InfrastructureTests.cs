@@ -3,9 +3,9 @@ using System.Net.Sockets;
 using System.Text;
 using Lorrinia.Entities.DTOs.Networks;
 using Lorrinia.Entities.Enums;
-using Lorrinia.Entities.Models.Network;
 using Lorrinia.Infrastructure.Extensions;
 using Lorrinia.Infrastructure.Utilities;
+using Lorrinia.Tests.Entities;
 
 namespace Lorrinia.Tests.Infrastructure;
 
@@ -31,18 +31,11 @@ public class LogCryptoTests
 
 public class GatewayProbeTests
 {
-    private static NetworkModel Network(params Gateway[] gateways)
-    {
-        var network = new NetworkModel(new Network { Name = "Office" });
-        foreach (var gateway in gateways) network.Gateways.Add(gateway);
-        return network;
-    }
-
     [Fact]
     public void DeadGatewayReadsUnreachableUntilResurrected_AndPurgeDropsIt()
     {
         var gateway = new Gateway { Id = Guid.NewGuid().ToString(), Status = GatewayStatus.ACTIVE };
-        var network = Network(gateway);
+        var network = NetworkModelTests.Model(gateway);
         PingProbeManager.RecordRtt(gateway.Id, 40);
         PingProbeManager.MarkAsDied(gateway.Id);
 
@@ -78,7 +71,7 @@ public class GatewayProbeTests
         });
         var alive = new Gateway { Id = Guid.NewGuid().ToString(), PublicIp = "127.0.0.3", Status = GatewayStatus.ACTIVE };
         var silent = new Gateway { Id = Guid.NewGuid().ToString(), PublicIp = "127.0.0.4", Status = GatewayStatus.ACTIVE };
-        var network = Network(alive, silent);
+        var network = NetworkModelTests.Model(alive, silent);
 
         await network.RefreshGatewaysRTT();
 
