@@ -2,6 +2,7 @@ using Lorrinia.Entities.Enums;
 using Lorrinia.Entities.Models.Network;
 using Lorrinia.Entities.Services;
 using Lorrinia.Infrastructure.Extensions;
+using Lorrinia.Infrastructure.Utilities;
 
 namespace Lorrinia.Services;
 
@@ -53,10 +54,8 @@ public class AlwaysOnService : IAlwaysOnService
         _initialized = true;
         _wirelessNetworksService.ConnectedNetworkChanged += OnConditionsChanged;
         _configurationService.AlwaysOnParametersChanged += OnConditionsChanged;
-        _vpnService.ConnectionStateChanged += OnConnectionStateChanged;
         _networkMonitoringService.InternetConnectionStateChaged += OnInternetConnectionStateChanged;
         _networksService.SelectedNetworkChanged += OnConditionsChanged;
-        _networksService.NetworksUpdated += OnConditionsChanged;
         Evaluate();
     }
 
@@ -67,10 +66,8 @@ public class AlwaysOnService : IAlwaysOnService
         _initialized = false;
         _wirelessNetworksService.ConnectedNetworkChanged -= OnConditionsChanged;
         _configurationService.AlwaysOnParametersChanged -= OnConditionsChanged;
-        _vpnService.ConnectionStateChanged -= OnConnectionStateChanged;
         _networkMonitoringService.InternetConnectionStateChaged -= OnInternetConnectionStateChanged;
         _networksService.SelectedNetworkChanged -= OnConditionsChanged;
-        _networksService.NetworksUpdated -= OnConditionsChanged;
         SetForcedConnectionState(false);
     }
 
@@ -93,19 +90,15 @@ public class AlwaysOnService : IAlwaysOnService
     }
 
     /// <summary>
-    /// A forced tunnel that went down is dialled again.
+    /// Dials when forcing starts or its conditions change; the drops of a forced tunnel are
+    /// VpnService's own to handle.
     /// </summary>
-    private void OnConnectionStateChanged(object? sender, ConnectionState state)
-    {
-        if (state == ConnectionState.Disconnected && ConnectedForcibly)
-            Evaluate();
-    }
-
     private void Evaluate()
     {
         var ssid = _wirelessNetworksService.ConnectedNetwork;
-        bool trusted = ssid != null && _configurationService.TrustedWiFiNetworks
-            && _wirelessNetworksService.TrustedNetworks.Any(n => n.Ssid == ssid);
+        bool routerTrusted = IsCurrentRouterTrusted();
+        bool trusted = routerTrusted || (ssid != null && _configurationService.TrustedWiFiNetworks
+            && _wirelessNetworksService.TrustedNetworks.Any(n => n.Ssid == ssid));
         if (CurrentGatewayTrusted != trusted)
         {
             CurrentGatewayTrusted = trusted;
@@ -113,13 +106,21 @@ public class AlwaysOnService : IAlwaysOnService
         }
 
         bool unsafeWiFi = ssid != null && !trusted && !_wirelessNetworksService.IsConnectedNetworkSecured();
-        bool force = _configurationService.AlwaysOnVpn || (_configurationService.AutomaticWiFiSecurity && unsafeWiFi);
+        bool force = !routerTrusted && (_configurationService.AlwaysOnVpn || (_configurationService.AutomaticWiFiSecurity && unsafeWiFi));
         SetForcedConnectionState(force);
 
-        if (force && !_vpnService.State.IsActive())
+        if (force && !_vpnService.State.IsActive() && !_vpnService.IsReconnecting)
         {
             _ = _logger.LogInfoAsync($"Always-on: forcing the tunnel (always-on={_configurationService.AlwaysOnVpn}, unsecured Wi-Fi={unsafeWiFi})");
             _vpnService.AlwaysOnActionRequired(true);
         }
     }
+
+    /// <summary>
+    /// As VpnService decides it: the current gateway's MAC is among the user's enabled routers.
+    /// </summary>
+    private bool IsCurrentRouterTrusted() =>
+        _configurationService.TrustedRouters
+        && NetworkInterfaceUtility.GetGatewayMacAddress(NetworkInterfaceUtility.GetСurrentNetworkInterface()) is { Length: > 0 } macGateway
+        && _configurationService.UserConfig?.MacAddresses?.Any(a => a.Value && a.MacAddress.Equals(macGateway)) == true;
 }

@@ -91,5 +91,8 @@ public class ApiClient(ILogger logger) : IApiClient
 /// </summary>
 public class ApiClientFactory(IServiceProvider provider) : IApiClientFactory
 {
-    public IApiClient Create() => provider.GetRequiredService<IApiClient>();
+    /// <summary>
+    /// Made outside the provider, which would otherwise keep every disposable client until exit.
+    /// </summary>
+    public IApiClient Create() => ActivatorUtilities.CreateInstance<ApiClient>(provider);
 }

@@ -106,7 +106,14 @@ public class AuthService(IConfigurationService configurationService, INotificati
 
         _signedInCts?.SafeCancel();
         _networkMonitoringService.InternetConnectionStateChaged -= RefreshWhenOnline;
-        await Step("disconnect VPN", () => { ServiceLocator.GetVpnService().Disconnect(); return Task.CompletedTask; });
+        await Step("release always-on", () => { ServiceLocator.GetAlwaysOnService().Release(); return Task.CompletedTask; });
+        await Step("disconnect VPN", () =>
+        {
+            var vpnService = ServiceLocator.GetVpnService();
+            vpnService.InvokeDisconnectEvent(new object());
+            vpnService.Disconnect();
+            return Task.CompletedTask;
+        });
         await Step("disconnect socket", () => { ServiceLocator.GetSocketService().Disconnect(); return Task.CompletedTask; });
         await Step("release networks", () => { ServiceLocator.GetNetworksService().Release(); return Task.CompletedTask; });
         await Step("release Wi-Fi", () => { ServiceLocator.GetWirelessNetworksService().Release(); return Task.CompletedTask; });
@@ -137,7 +144,8 @@ public class AuthService(IConfigurationService configurationService, INotificati
             {
                 TitleList = ["You were signed out"],
                 Message = "Sign in again to continue.",
-                Type = NotificationType.Warning
+                Type = NotificationType.Warning,
+                Closable = true
             });
             await OpenSignInWindowAsync();
         }

@@ -275,6 +275,7 @@ public class UpdateService : IUpdateService
         {
             if (SetupVersion is null && !await CheckForUpdates())
                 return;
+            url ??= _setupUrl!;
 
             var processingPattern = NotificationText.GetText("UpdateProcessingMessage") ?? "Downloading {progress}%";
 
@@ -315,10 +316,12 @@ public class UpdateService : IUpdateService
         }
         catch (TaskCanceledException)
         {
+            _isUpdateRunning = false;
             await _logger.LogInfoAsync("Download cancelled");
         }
         catch (Exception ex)
         {
+            _isUpdateRunning = false;
             await _logger.LogErrorAsync($"[SETUP EXCEPTION]\n{ex}");
         }
     }

@@ -67,7 +67,7 @@ public class SidebarViewModel : BaseViewModel
     {
         if (step is not null)
         {
-            if (step.HasValidationError)
+            if (step.HasValidationError || !step.IsCodeValid)
             {
                 return;
             }

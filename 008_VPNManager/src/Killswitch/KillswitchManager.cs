@@ -27,8 +27,8 @@ namespace VPNManager.Killswitch
             lock (_lock)
             {
                 _whitelist = whitelist;
-                _enabled = true;
                 ApplyRules();
+                _enabled = true;
             }
         }
 
@@ -86,9 +86,7 @@ namespace VPNManager.Killswitch
             }
             if (!string.IsNullOrEmpty(_whitelist?.ServerIp))
             {
-                var transport = string.IsNullOrEmpty(_whitelist.Transport) ? "" : $" protocol={_whitelist.Transport.ToUpperInvariant()}";
-                var port = string.IsNullOrEmpty(transport) || _whitelist.ServerPort is null ? "" : $" remoteport={_whitelist.ServerPort}";
-                AddRule($"remoteip={_whitelist.ServerIp}{transport}{port}");
+                AddRule($"remoteip={_whitelist.ServerIp}");
             }
             if (!string.IsNullOrEmpty(_vpnIpAddress))
             {

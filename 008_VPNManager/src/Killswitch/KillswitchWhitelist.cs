@@ -7,8 +7,5 @@ namespace VPNManager.Killswitch
     {
         public VpnProtocol? Protocol { get; set; }
         public string? ServerIp { get; set; }
-        public ushort? ServerPort { get; set; }
-        // "udp" or "tcp"; any protocol when empty.
-        public string? Transport { get; set; }
     }
 }

@@ -82,7 +82,7 @@ namespace VPNManager.OpenVpn
             AdapterController.PrepareOvpnAdapter(_openVpnFolder);
 
             var endpoint = config.ManagementEndpoint ?? new IPEndPoint(IPAddress.Loopback, GetFreePort());
-            var arguments = $"--config \"{config.Files.ConfigFile}\" --management {endpoint.Address} {endpoint.Port} --management-hold";
+            var arguments = $"--config \"{config.Files.ConfigFile}\" --dev-node \"{AdapterController.OvpnAdapterName}\" --management {endpoint.Address} {endpoint.Port} --management-hold";
             if (config.AuthCredential != null)
             {
                 arguments += $" --auth-user-pass \"{config.AuthCredential.FilePath}\"";

@@ -1,8 +1,8 @@
-using System.Text.Json;
 using Lorrinia.Entities.DTOs.Auth;
 using Lorrinia.Entities.DTOs.Networks;
 using Lorrinia.Entities.Enums;
 using Lorrinia.Entities.Models.Network;
+using Lorrinia.Infrastructure.Utilities;
 
 namespace Lorrinia.Tests.Entities;
 
@@ -61,7 +61,7 @@ public class NetworkModelTests
              "protocolTypes":[{"name":"WIREGUARD","value":"WireGuard"}]}
             """;
 
-        var config = JsonSerializer.Deserialize<UserConfigResponse>(json)!;
+        var config = JsonDeserializer.Deserialize<UserConfigResponse>(json)!;
 
         Assert.True(config.SignOutDisable.Value);
         Assert.False(config.AlwaysOnVPN.CanUserChange);

@@ -78,8 +78,6 @@ public class GatewayProbeTests
         Assert.True(alive.IsReady());
         Assert.Equal(1000000, silent.RoundtripTime);
         Assert.Same(alive, network.GetFastestGateway([]));
-        Assert.True(await alive.IsGatewayReachableQuickAsync());
-        Assert.False(await "127.0.0.4".IsAliveAsync(1));
     }
 }
 

@@ -1,7 +1,7 @@
 using System.Net;
-using System.Web;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Lorrinia.App.Utilities;
 using Lorrinia.Entities.DTOs;
 using Lorrinia.Services;
 using Lorrinia.Stubs.Backend;
@@ -26,10 +26,11 @@ public sealed class BackendFixture : IAsyncLifetime
         Url = _backend.Urls.First();
         Environment.SetEnvironmentVariable("LORRINIA_BACKEND", Url);
 
-        // The services the sign-in and the repositories run through, registered as
-        // ConfigureAppServices does; the rest need Windows (WPF, SystemEvents) to be built.
+        // ConfigureAppServices can't run here (registering DialogService loads WPF's Window, which
+        // only the Windows desktop runtime holds), so its registrations of the services the
+        // sign-in and the repositories run through are repeated; the socket service and all that
+        // needs it throw here anyway, as SystemEvents can't be subscribed to on Linux.
         var services = new ServiceCollection();
-        services.AddTransient<IApiClient, ApiClient>();
         services.AddSingleton<ILogger>(_ => new Logger("Lorrinia", true));
         services.AddSingleton<IConfigurationService, ConfigurationService>();
         services.AddSingleton<INetworkMonitoringService, NetworkMonitoringService>();
@@ -48,14 +49,7 @@ public sealed class BackendFixture : IAsyncLifetime
     {
         using var response = await Http.GetAsync(Url + "/sign-in/workspace?redirectUrl=Lorrinia");
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-        var query = HttpUtility.ParseQueryString(response.Headers.Location!.Query);
-        return new SignInContext
-        {
-            AccessToken = query["accessToken"]!,
-            RefreshToken = query["refreshToken"]!,
-            Workspace = query["workspace"]!,
-            User = new User { Id = query["userId"]!, Email = query["email"]!, FirstName = query["firstName"]!, LastName = query["lastName"]! }
-        };
+        return SingleInstanceAppLock.ReadSignInContext(response.Headers.Location!.OriginalString);
     }
 
     public async Task DisposeAsync()

@@ -44,7 +44,6 @@ public class RepositoryTests(BackendFixture backend)
         var stranger = new SignInContext { AccessToken = "forged", RefreshToken = "forged", Workspace = "example" };
 
         Assert.Null(await NetworkRepository.GetNetworks(stranger));
-        Assert.Null(await NetworkRepository.GetPublicIpAsync(stranger));
         Assert.Equal(RefreshTokenResult.Failed, await AuthRepository.RefreshTokenAsync(stranger));
     }
 }

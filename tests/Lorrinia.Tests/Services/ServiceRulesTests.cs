@@ -5,6 +5,7 @@ using Lorrinia.Entities.Enums;
 using Lorrinia.Entities.Interfaces;
 using Lorrinia.Entities.Services;
 using Lorrinia.Services;
+using NSubstitute;
 
 namespace Lorrinia.Tests.Services;
 
@@ -53,18 +54,32 @@ public class ConfigurationServiceTests
     }
 
     [Fact]
-    public void AlwaysOnChangesAreAnnounced_AndReleaseDropsThePolicy()
+    public void AlwaysOnChangesAreAnnounced_ForcingDialsOnceNotOverVpnServicesDrops_AndReleaseDropsThePolicy()
     {
         var config = new ConfigurationService();
         var alwaysOn = new List<string>();
         config.AlwaysOnParametersChanged += (_, name) => alwaysOn.Add(name);
         config.LoadSettings(new UserConfigResponse { AlwaysOnVPN = Feature(true, false, true) });
+        var vpn = Substitute.For<IVpnService>();
+        var networks = Substitute.For<INetworksService>();
+        var wireless = Substitute.For<IWirelessNetworksService>();
+        var service = new AlwaysOnService(wireless, networks, vpn, config, Substitute.For<IBannerService>(),
+            Substitute.For<ISocketService>(), Substitute.For<INetworkMonitoringService>(), Substitute.For<ILogger>());
+
+        service.Initialize();
+        vpn.ConnectionStateChanged += Raise.Event<EventHandler<ConnectionState>>(vpn, ConnectionState.Disconnected);
+        networks.NetworksUpdated += Raise.Event();
+        vpn.IsReconnecting.Returns(true);
+        wireless.ConnectedNetworkChanged += Raise.Event();
+        Assert.True(service.ConnectedForcibly);
+        vpn.Received(1).AlwaysOnActionRequired(true);
 
         config.AlwaysOnVpn = false;
         config.Release();
 
         Assert.Equal([nameof(IConfigurationService.AlwaysOnVpn), nameof(IConfigurationService.AlwaysOnVpn)], alwaysOn);
         Assert.False(config.AlwaysOnVpn);
+        Assert.False(service.ConnectedForcibly);
     }
 }
 
@@ -112,7 +127,7 @@ public class NotificationServiceTests
     private static NotificationContext Notice(string message) => new() { Message = message, Type = NotificationType.Warning };
 
     [Fact]
-    public async Task OfflineOnlyTheNetworkDownNoticeShows()
+    public void OfflineOnlyTheNetworkDownNoticeShows()
     {
         var connectivity = new Connectivity(online: false);
         var notifications = new NotificationService(connectivity);
@@ -121,7 +136,6 @@ public class NotificationServiceTests
 
         notifications.SendNotification(Notice("dropped"));
         connectivity.GoOffline();
-        await Task.Delay(100);
 
         Assert.Equal(NotificationType.NetworkError, Assert.Single(raised).Type);
     }

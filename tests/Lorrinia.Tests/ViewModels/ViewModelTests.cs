@@ -18,13 +18,16 @@ public class DialogTests
     [Fact]
     public void ConfirmDialogAsksForTheCodeOnlyWhenSignOutIsDisabled()
     {
+        string? quitTitle = NotificationText.GetText("QuitTitle"), signOutDescription = NotificationText.GetText("SignOutConfirmDescription");
+        Assert.NotNull(quitTitle);
+        Assert.NotNull(signOutDescription);
         var builder = new DialogContextBuilder();
         var quit = builder.CreateQuitContext(Confirm, singleStep: true);
 
         Assert.Null(quit.StepsContext!.SecondStep);
-        Assert.Equal(NotificationText.GetText("QuitTitle"), quit.StepsContext.FirstStep!.Title);
+        Assert.Equal(quitTitle, quit.StepsContext.FirstStep!.Title);
         Assert.Same(Confirm, quit.PrimaryButtonCommand);
-        Assert.Equal(NotificationText.GetText("SignOutConfirmDescription"), SecondStep(builder, singleStep: false)!.Message);
+        Assert.Equal(signOutDescription, SecondStep(builder, singleStep: false)!.Message);
     }
 
     [Fact]

@@ -30,8 +30,8 @@ public class OpenVpnClientTests : IDisposable
     }
 
     [Theory]
-    [InlineData("client\n# STUB_FATAL\n", "user\npass\n", "Cannot open TUN/TAP dev")]
-    [InlineData("client\n", "user-only\n", "AUTH_FAILED")]
+    [InlineData("client\nremote\n", "user\npass\n", "Cannot resolve host address")]
+    [InlineData("client\nremote 127.0.0.1 1194\n", "user-only\n", "AUTH_FAILED")]
     public async Task FailureRaisesErrorOccuredAndEndsDisconnected(string configText, string credentials, string expected)
     {
         var error = new TaskCompletionSource<string>();

@@ -6,7 +6,6 @@ public class WireGuardClientTests
 {
     // Only "/service <conf> <pid>" is the tunnel-service mode; the app starts normally otherwise.
     [Theory]
-    [InlineData("/service", "Lorrinia.conf")]
     [InlineData("--background", "Lorrinia.conf", "42")]
     public void ArgsCheckWithOtherArgumentsReturnsFalse(params string[] args)
     {

@@ -14,6 +14,8 @@ namespace VPNManager.Common.TapHelpers
         public static extern int ConvertInterfaceGuidToLuid([In()] ref Guid InterfaceGuid, out long InterfaceLuid);
 
         public static readonly string TapAdapterName = "TAP-Windows Adapter V9";
+        // The TAP adapter openvpn runs on (--dev-node); the app and the watchdog delete it by this name.
+        public static readonly string OvpnAdapterName = "Lorrinia OpenVPN Adapter";
         public static readonly string WireguardAdapterName = "WireGuard Tunnel";
         private static string WireguardAdapterTag;
 
@@ -55,6 +57,10 @@ namespace VPNManager.Common.TapHelpers
         internal static void PrepareOvpnAdapter(string ovpnFolderPath)
         {
             if (!isTapAdapterInstalled() && !CreateTapAdapter(ovpnFolderPath))
+            {
+                throw new FailedToCreateTapException();
+            }
+            if (!NetworkInterface.GetAllNetworkInterfaces().Any(a => a.Name == OvpnAdapterName) && !CreateNamedTapAdapter(ovpnFolderPath))
             {
                 throw new FailedToCreateTapException();
             }
@@ -107,6 +113,20 @@ namespace VPNManager.Common.TapHelpers
             createTapProcess.Start();
             createTapProcess.WaitForExit();
             return createTapProcess.ExitCode == 0;
+        }
+
+        // Adds a TAP adapter named OvpnAdapterName with tapctl.exe from the OpenVPN folder.
+        private static bool CreateNamedTapAdapter(string ovpnFolderPath)
+        {
+            using var createProcess = Process.Start(new ProcessStartInfo
+            {
+                FileName = Path.Combine(ovpnFolderPath, "tapctl.exe"),
+                Arguments = $"create --name \"{OvpnAdapterName}\"",
+                WorkingDirectory = ovpnFolderPath,
+                CreateNoWindow = true,
+            });
+            createProcess?.WaitForExit();
+            return createProcess?.ExitCode == 0;
         }
         #endregion
 
