@@ -317,7 +317,7 @@ public partial class App: System.Windows.Application {
             }
 
             var openVpnDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OpenVPN");
-            VPNManager.Common.TapHelpers.AdapterController.DeleteTapAdapter(openVpnDir, "Lorrinia OpenVPN Adapter");
+            VPNManager.Common.TapHelpers.AdapterController.DeleteTapAdapter(openVpnDir, VPNManager.Common.TapHelpers.AdapterController.OvpnAdapterName);
         } catch (Exception) { }
     }
 

@@ -2,7 +2,6 @@ using Lorrinia.Entities.Enums;
 using Lorrinia.Entities.Models.Network;
 using Lorrinia.Entities.Services;
 using Lorrinia.Infrastructure.Extensions;
-using Lorrinia.Infrastructure.Utilities;
 
 namespace Lorrinia.Services;
 
@@ -96,7 +95,7 @@ public class AlwaysOnService : IAlwaysOnService
     private void Evaluate()
     {
         var ssid = _wirelessNetworksService.ConnectedNetwork;
-        bool routerTrusted = IsCurrentRouterTrusted();
+        bool routerTrusted = VpnService.IsCurrentRouterTrusted(_configurationService);
         bool trusted = routerTrusted || (ssid != null && _configurationService.TrustedWiFiNetworks
             && _wirelessNetworksService.TrustedNetworks.Any(n => n.Ssid == ssid));
         if (CurrentGatewayTrusted != trusted)
@@ -115,12 +114,4 @@ public class AlwaysOnService : IAlwaysOnService
             _vpnService.AlwaysOnActionRequired(true);
         }
     }
-
-    /// <summary>
-    /// As VpnService decides it: the current gateway's MAC is among the user's enabled routers.
-    /// </summary>
-    private bool IsCurrentRouterTrusted() =>
-        _configurationService.TrustedRouters
-        && NetworkInterfaceUtility.GetGatewayMacAddress(NetworkInterfaceUtility.GetСurrentNetworkInterface()) is { Length: > 0 } macGateway
-        && _configurationService.UserConfig?.MacAddresses?.Any(a => a.Value && a.MacAddress.Equals(macGateway)) == true;
 }

@@ -1422,7 +1422,7 @@ namespace Lorrinia.Services
             // none are left.
             CurrentNetwork = _networksService.QuickAccessNetworks.FirstOrDefault() ?? _networksService.Networks.FirstOrDefault();
             _networksService.UpdateLastNetworksCallback(CurrentNetwork);
-            if (_configurationService.AlwaysOnVpn && !IsCurrentRouterTrusted())
+            if (_configurationService.AlwaysOnVpn && !IsCurrentRouterTrusted(_configurationService))
             {
                 if (HasAnyAccessibleNetwork())
                 {
@@ -1452,24 +1452,24 @@ namespace Lorrinia.Services
             // Decided before the refresh: only when nothing is current and Always-On is on.
             bool connectAfterInit = CurrentNetwork == null && _configurationService.AlwaysOnVpn;
             await _networksService.RefreshAllNetworksAsync(false);
-            if (connectAfterInit && !IsCurrentRouterTrusted())
+            if (connectAfterInit && !IsCurrentRouterTrusted(_configurationService))
             {
                 _ = ConnectAsync();
             }
         }
 
-        private bool IsCurrentRouterTrusted()
+        internal static bool IsCurrentRouterTrusted(IConfigurationService configurationService)
         {
             // Trusted only when the feature is on, a gateway MAC is known and an enabled entry
             // matches it exactly (case-sensitive).
-            if (!_configurationService.TrustedRouters) 
+            if (!configurationService.TrustedRouters) 
                 return false;
 
             var macGateway = NetworkInterfaceUtility.GetGatewayMacAddress(NetworkInterfaceUtility.GetСurrentNetworkInterface());
             if (string.IsNullOrEmpty(macGateway))
                 return false;
 
-            var listMacTrusted = _configurationService.UserConfig?.MacAddresses;
+            var listMacTrusted = configurationService.UserConfig?.MacAddresses;
             if (listMacTrusted == null) 
                 return false;
 
@@ -2100,7 +2100,7 @@ namespace Lorrinia.Services
 
                     await _logger.LogInfoAsync("No-access poll: a network with an active gateway is back — reconnecting (Always-On)");
                     // On a trusted router the poll ends without connecting.
-                    if (!IsCurrentRouterTrusted())
+                    if (!IsCurrentRouterTrusted(_configurationService))
                     {
                         _ = ConnectAsync();
                     }

@@ -60,7 +60,7 @@ namespace VPNManager.Common.TapHelpers
             {
                 throw new FailedToCreateTapException();
             }
-            if (!NetworkInterface.GetAllNetworkInterfaces().Any(a => a.Name == OvpnAdapterName) && !CreateNamedTapAdapter(ovpnFolderPath))
+            if (!NetworkInterface.GetAllNetworkInterfaces().Any(a => a.Name == OvpnAdapterName) && !RunTapctl(ovpnFolderPath, $"create --name \"{OvpnAdapterName}\""))
             {
                 throw new FailedToCreateTapException();
             }
@@ -71,15 +71,7 @@ namespace VPNManager.Common.TapHelpers
         {
             try
             {
-                var processStartInfo = new ProcessStartInfo
-                {
-                    FileName = Path.Combine(ovpnFolderPath, "tapctl.exe"),
-                    Arguments = $"delete \"{adapterName}\"",
-                    WorkingDirectory = ovpnFolderPath,
-                    CreateNoWindow = true,
-                };
-                using var deleteTapProcess = Process.Start(processStartInfo);
-                deleteTapProcess?.WaitForExit();
+                RunTapctl(ovpnFolderPath, $"delete \"{adapterName}\"");
             }
             catch { }
         }
@@ -115,18 +107,18 @@ namespace VPNManager.Common.TapHelpers
             return createTapProcess.ExitCode == 0;
         }
 
-        // Adds a TAP adapter named OvpnAdapterName with tapctl.exe from the OpenVPN folder.
-        private static bool CreateNamedTapAdapter(string ovpnFolderPath)
+        // Runs tapctl.exe from the OpenVPN folder; true when it exits with 0.
+        private static bool RunTapctl(string ovpnFolderPath, string arguments)
         {
-            using var createProcess = Process.Start(new ProcessStartInfo
+            using var tapctlProcess = Process.Start(new ProcessStartInfo
             {
                 FileName = Path.Combine(ovpnFolderPath, "tapctl.exe"),
-                Arguments = $"create --name \"{OvpnAdapterName}\"",
+                Arguments = arguments,
                 WorkingDirectory = ovpnFolderPath,
                 CreateNoWindow = true,
             });
-            createProcess?.WaitForExit();
-            return createProcess?.ExitCode == 0;
+            tapctlProcess?.WaitForExit();
+            return tapctlProcess?.ExitCode == 0;
         }
         #endregion
 
