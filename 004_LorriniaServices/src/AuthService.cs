@@ -106,17 +106,16 @@ public class AuthService(IConfigurationService configurationService, INotificati
 
         _signedInCts?.SafeCancel();
         _networkMonitoringService.InternetConnectionStateChaged -= RefreshWhenOnline;
-        await Step("release always-on", () => { ServiceLocator.GetAlwaysOnService().Release(); return Task.CompletedTask; });
+        await Step("release always-on", () => ServiceLocator.GetAlwaysOnService().Release());
         await Step("disconnect VPN", () =>
         {
             var vpnService = ServiceLocator.GetVpnService();
             vpnService.InvokeDisconnectEvent(new object());
             vpnService.Disconnect();
-            return Task.CompletedTask;
         });
-        await Step("disconnect socket", () => { ServiceLocator.GetSocketService().Disconnect(); return Task.CompletedTask; });
-        await Step("release networks", () => { ServiceLocator.GetNetworksService().Release(); return Task.CompletedTask; });
-        await Step("release Wi-Fi", () => { ServiceLocator.GetWirelessNetworksService().Release(); return Task.CompletedTask; });
+        await Step("disconnect socket", () => ServiceLocator.GetSocketService().Disconnect());
+        await Step("release networks", () => ServiceLocator.GetNetworksService().Release());
+        await Step("release Wi-Fi", () => ServiceLocator.GetWirelessNetworksService().Release());
         _configurationService.Release();
 
         DeleteStoredSession();
@@ -175,7 +174,6 @@ public class AuthService(IConfigurationService configurationService, INotificati
                 ServiceLocator.GetSocketService().UserProfileChangedEvent += async (_, _) => await UpdateUserConfigAsync();
                 _subscribedToProfileChanges = true;
             }
-            return Task.CompletedTask;
         });
         await Step("start socket", () => ServiceLocator.GetSocketService().InitializeAsync(token));
         await Step("load networks", () => ServiceLocator.GetNetworksService().InitNetworksAsync());
@@ -185,10 +183,9 @@ public class AuthService(IConfigurationService configurationService, INotificati
             var wireless = ServiceLocator.GetWirelessNetworksService();
             wireless.WatchWirelessNetworks();
             wireless.RefreshConnectedNetwork();
-            return Task.CompletedTask;
         });
-        await Step("start always-on", () => { ServiceLocator.GetAlwaysOnService().Initialize(); return Task.CompletedTask; });
-        await Step("restore tunnel", () => { ServiceLocator.GetVpnService().UpdateStateOnLaunch(State); return Task.CompletedTask; });
+        await Step("start always-on", () => ServiceLocator.GetAlwaysOnService().Initialize());
+        await Step("restore tunnel", () => ServiceLocator.GetVpnService().UpdateStateOnLaunch(State));
     }
 
     private static Task RunPostureCheckAsync(SignInContext context, CancellationToken token) =>
@@ -249,6 +246,8 @@ public class AuthService(IConfigurationService configurationService, INotificati
     /// <summary>
     /// Runs one step of signing in or out; a failing step is logged and the others still run.
     /// </summary>
+    private static Task Step(string name, Action step) => Step(name, () => { step(); return Task.CompletedTask; });
+
     private static async Task Step(string name, Func<Task> step)
     {
         try

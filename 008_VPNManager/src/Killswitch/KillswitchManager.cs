@@ -1,4 +1,4 @@
-using System.Diagnostics;
+using VPNManager.Common.Utils;
 using VPNManager.OpenVpn;
 using VPNManager.WireGuard;
 
@@ -108,20 +108,6 @@ namespace VPNManager.Killswitch
             catch (InvalidOperationException) { }
         }
 
-        private static void Netsh(string arguments)
-        {
-            using var process = Process.Start(new ProcessStartInfo
-            {
-                FileName = "netsh",
-                Arguments = arguments,
-                UseShellExecute = false,
-                CreateNoWindow = true,
-            }) ?? throw new InvalidOperationException("netsh did not start");
-            process.WaitForExit();
-            if (process.ExitCode != 0)
-            {
-                throw new InvalidOperationException($"netsh {arguments} exited with {process.ExitCode}");
-            }
-        }
+        private static void Netsh(string arguments) => NetworkUtil.Run("netsh", arguments);
     }
 }

@@ -5,10 +5,9 @@ namespace Lorrinia.Tests.VpnManager;
 public class WireGuardClientTests
 {
     // Only "/service <conf> <pid>" is the tunnel-service mode; the app starts normally otherwise.
-    [Theory]
-    [InlineData("--background", "Lorrinia.conf", "42")]
-    public void ArgsCheckWithOtherArgumentsReturnsFalse(params string[] args)
+    [Fact]
+    public void ArgsCheckWithOtherArgumentsReturnsFalse()
     {
-        Assert.False(WireGuardClient.ArgsCheck(args));
+        Assert.False(WireGuardClient.ArgsCheck(["--background", "Lorrinia.conf", "42"]));
     }
 }

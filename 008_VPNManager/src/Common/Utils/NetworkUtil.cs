@@ -12,7 +12,8 @@ namespace VPNManager.Common.Utils
             Run("ipconfig", "/flushdns");
         }
 
-        private static void Run(string fileName, string arguments)
+        // Runs the tool and waits for it; throws when it does not start or exits with an error.
+        internal static void Run(string fileName, string arguments)
         {
             using var process = Process.Start(new ProcessStartInfo
             {
