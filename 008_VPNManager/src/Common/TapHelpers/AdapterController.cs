@@ -60,7 +60,7 @@ namespace VPNManager.Common.TapHelpers
             {
                 throw new FailedToCreateTapException();
             }
-            if (!NetworkInterface.GetAllNetworkInterfaces().Any(a => a.Name == OvpnAdapterName) && !RunTapctl(ovpnFolderPath, $"create --name \"{OvpnAdapterName}\""))
+            if (!NetworkInterface.GetAllNetworkInterfaces().Any(a => a.Name == OvpnAdapterName) && !RunOvpnTool(ovpnFolderPath, "tapctl.exe", $"create --name \"{OvpnAdapterName}\""))
             {
                 throw new FailedToCreateTapException();
             }
@@ -71,7 +71,7 @@ namespace VPNManager.Common.TapHelpers
         {
             try
             {
-                RunTapctl(ovpnFolderPath, $"delete \"{adapterName}\"");
+                RunOvpnTool(ovpnFolderPath, "tapctl.exe", $"delete \"{adapterName}\"");
             }
             catch { }
         }
@@ -91,34 +91,21 @@ namespace VPNManager.Common.TapHelpers
             }
         }
 
-        private static bool CreateTapAdapter(string ovpnFolderPath)
-        {
-            var winVersion = GetWinVersion();
-            var processStartInfo = new ProcessStartInfo
-            {
-                FileName = Path.Combine(ovpnFolderPath, "tapinstall.exe"),
-                Arguments = $@"install driver\{winVersion}\OemVista.inf tap0901",
-                WorkingDirectory = Path.Combine(ovpnFolderPath),
-                CreateNoWindow = true,
-            };
-            var createTapProcess = new Process { StartInfo = processStartInfo };
-            createTapProcess.Start();
-            createTapProcess.WaitForExit();
-            return createTapProcess.ExitCode == 0;
-        }
+        private static bool CreateTapAdapter(string ovpnFolderPath) =>
+            RunOvpnTool(ovpnFolderPath, "tapinstall.exe", $@"install driver\{GetWinVersion()}\OemVista.inf tap0901");
 
-        // Runs tapctl.exe from the OpenVPN folder; true when it exits with 0.
-        private static bool RunTapctl(string ovpnFolderPath, string arguments)
+        // Runs a tool (tapinstall.exe, tapctl.exe) from the OpenVPN folder; true when it exits with 0.
+        private static bool RunOvpnTool(string ovpnFolderPath, string toolName, string arguments)
         {
-            using var tapctlProcess = Process.Start(new ProcessStartInfo
+            using var toolProcess = Process.Start(new ProcessStartInfo
             {
-                FileName = Path.Combine(ovpnFolderPath, "tapctl.exe"),
+                FileName = Path.Combine(ovpnFolderPath, toolName),
                 Arguments = arguments,
                 WorkingDirectory = ovpnFolderPath,
                 CreateNoWindow = true,
             });
-            tapctlProcess?.WaitForExit();
-            return tapctlProcess?.ExitCode == 0;
+            toolProcess?.WaitForExit();
+            return toolProcess?.ExitCode == 0;
         }
         #endregion
 
