@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using VPNManager.Common.Utils;
 
 namespace VPNManager.Common.TapHelpers
 {
@@ -97,15 +98,15 @@ namespace VPNManager.Common.TapHelpers
         // Runs a tool (tapinstall.exe, tapctl.exe) from the OpenVPN folder; true when it exits with 0.
         private static bool RunOvpnTool(string ovpnFolderPath, string toolName, string arguments)
         {
-            using var toolProcess = Process.Start(new ProcessStartInfo
+            try
             {
-                FileName = Path.Combine(ovpnFolderPath, toolName),
-                Arguments = arguments,
-                WorkingDirectory = ovpnFolderPath,
-                CreateNoWindow = true,
-            });
-            toolProcess?.WaitForExit();
-            return toolProcess?.ExitCode == 0;
+                NetworkUtil.Run(Path.Combine(ovpnFolderPath, toolName), arguments, ovpnFolderPath);
+                return true;
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
         }
         #endregion
 

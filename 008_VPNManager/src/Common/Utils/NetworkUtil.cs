@@ -13,12 +13,13 @@ namespace VPNManager.Common.Utils
         }
 
         // Runs the tool and waits for it; throws when it does not start or exits with an error.
-        internal static void Run(string fileName, string arguments)
+        internal static void Run(string fileName, string arguments, string? workingDirectory = null)
         {
             using var process = Process.Start(new ProcessStartInfo
             {
                 FileName = fileName,
                 Arguments = arguments,
+                WorkingDirectory = workingDirectory,
                 UseShellExecute = false,
                 CreateNoWindow = true,
             }) ?? throw new InvalidOperationException($"{fileName} did not start");
