@@ -243,11 +243,11 @@ public class AuthService(IConfigurationService configurationService, INotificati
         }
     }
 
+    private static Task Step(string name, Action step) => Step(name, () => { step(); return Task.CompletedTask; });
+
     /// <summary>
     /// Runs one step of signing in or out; a failing step is logged and the others still run.
     /// </summary>
-    private static Task Step(string name, Action step) => Step(name, () => { step(); return Task.CompletedTask; });
-
     private static async Task Step(string name, Func<Task> step)
     {
         try
