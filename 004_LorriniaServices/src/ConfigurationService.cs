@@ -88,8 +88,10 @@ public class ConfigurationService : IConfigurationService
 
     public void LoadSettings(UserConfigResponse userConfig)
     {
-        Apply(() => _userConfig = userConfig);
-        WirelessNetworksConfigChanged?.Invoke(this, EventArgs.Empty);
+        // The trusted list may change with the config even when the effective flag does not;
+        // Apply has already announced it when the flag changed.
+        if (!Apply(() => _userConfig = userConfig).Contains(nameof(TrustedWiFiNetworks)))
+            WirelessNetworksConfigChanged?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>
@@ -119,9 +121,9 @@ public class ConfigurationService : IConfigurationService
     private static readonly PropertyInfo[] EffectiveProperties = typeof(IConfigurationService).GetProperties();
 
     /// <summary>
-    /// Makes a change and announces every effective value it changed.
+    /// Makes a change and announces every effective value it changed; returns their names.
     /// </summary>
-    private void Apply(Action change)
+    private List<string> Apply(Action change)
     {
         var before = EffectiveProperties.Select(p => p.GetValue(this)).ToArray();
         change();
@@ -143,5 +145,6 @@ public class ConfigurationService : IConfigurationService
             UpdateConfigChanged?.Invoke(this, AgentUpdateType != AgentUpdateType.DISABLED);
         if (changed.Contains(nameof(UseVpnDns)))
             PrivateDnsChanged?.Invoke(this, UseVpnDns);
+        return changed;
     }
 }
