@@ -99,7 +99,7 @@ namespace Lorrinia.Watchdog
             Log("RunBackgroundService started.");
 
             // Attempt to get the service controller
-            var serviceController = WinServiceUtils.GetServiceController();
+            using var serviceController = WinServiceUtils.GetServiceController();
             Log(serviceController == null
                 ? "ServiceController not found. Attempting to register service."
                 : $"ServiceController found. Current status: {serviceController.Status}");
@@ -128,8 +128,9 @@ namespace Lorrinia.Watchdog
                 }
                 else
                 {
-                    // Get the service handle if controller exists and is stopped
-                    serviceHandle = serviceController.ServiceHandle.DangerousGetHandle();
+                    // Registering again points a stopped service at this install's executable and
+                    // gives a handle owned here, with the start right.
+                    serviceHandle = WinServiceUtils.RegisterService();
                     Log("Obtained service handle.");
                 }
 
@@ -144,8 +145,8 @@ namespace Lorrinia.Watchdog
 
                 // Start the service
                 Log("Starting service...");
-                // Start closes the service handle only on failure, and the handle from
-                // ServiceController is still owned by that controller.
+                // Start closes the service handle only on failure; on success it stays open until
+                // the process exits.
                 WinServiceUtils.Start(serviceHandle);
                 Log("Service started successfully.");
             }

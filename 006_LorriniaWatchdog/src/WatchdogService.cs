@@ -271,7 +271,10 @@ namespace Lorrinia.Watchdog
                     catch { }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Log($"Failed to terminate child processes: {ex.Message}");
+            }
         }
 
         /// <summary>

@@ -204,7 +204,9 @@ namespace Lorrinia.Watchdog
 
             // A zero handle is taken to mean the service is absent, but other failures such as
             // access denied also lead to an attempt to create it.
-            var serviceHandle = OpenService(scManager, serviceName, REQUIRED_ACCESS);
+            // The handle is used below for ChangeServiceConfig and returned for StartService, so it
+            // needs the change-config and start rights as well.
+            var serviceHandle = OpenService(scManager, serviceName, MINIMAL_ACCESS);
             if (serviceHandle == IntPtr.Zero)
             {
                 Log("Service not found. Attempting to create service.");
@@ -217,10 +219,10 @@ namespace Lorrinia.Watchdog
                 if (serviceHandle == IntPtr.Zero)
                 {
                     Log("Failed to create service.");
-                    // The error code is read after CloseServiceHandle, which may overwrite the
-                    // last error before it is read.
+                    // The error code is read before CloseServiceHandle, which may overwrite it.
+                    var error = Marshal.GetLastWin32Error();
                     CloseServiceHandle(scManager);
-                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                    throw new Win32Exception(error);
                 }
 
                 Log("Service created successfully.");
@@ -234,9 +236,10 @@ namespace Lorrinia.Watchdog
                     $"{exePath} {arguments}", null, IntPtr.Zero, null, null, null, serviceName))
                 {
                     Log("Failed to update service configuration.");
+                    var error = Marshal.GetLastWin32Error();
                     CloseServiceHandle(serviceHandle);
                     CloseServiceHandle(scManager);
-                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                    throw new Win32Exception(error);
                 }
 
                 Log("Service configuration updated successfully.");
