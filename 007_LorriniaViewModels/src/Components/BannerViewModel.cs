@@ -70,8 +70,10 @@ public class BannerViewModel : BaseViewModel
     private void OnBannerInvoked(object? sender, IBannerContext context)
     {
         // Raised before IsVisible so the view has the new context when the banner becomes visible;
-        // if the flag was already true, the setter raises nothing.
+        // IsVisible is raised even if the flag was already true, since the new banner's scope may
+        // differ.
         OnPropertyChanged(nameof(BannerContext));
-        IsVisible = true;
+        _isVisible = true;
+        OnPropertyChanged(nameof(IsVisible));
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using Lorrinia.Entities;
 using Lorrinia.Entities.Enums;
 using Lorrinia.Entities.Models.Network;
@@ -25,6 +26,7 @@ public class MainViewModel : BaseViewModel
     private IAlwaysOnService _alwaysOnService;
     private ObservableCollection<NetworkModel> _networks;
     private ObservableCollection<NetworkModel> _filteredNetworks;
+    private readonly ConditionalWeakTable<NetworkModel, object> _subscribedNetworks = new();
 
     /// <summary>
     /// Indicates whether the popup is currently opened.
@@ -161,7 +163,7 @@ public class MainViewModel : BaseViewModel
         NetworksService.QuickAccessNetworks.CollectionChanged += (s, e) => UpdateNetworks();
         NetworksService.Networks.CollectionChanged += (s, e) => UpdateNetworks();
         // Wires gateways of networks that already exist before the first UpdateNetworks;
-        // UpdateNetworks then subscribes the same networks again.
+        // UpdateNetworks then skips the networks already subscribed.
         SubscribeToNetworkEvents();
         UpdateNetworks();
     }
@@ -185,13 +187,13 @@ public class MainViewModel : BaseViewModel
     /// <param name="network">The network to subscribe to.</param>
     private void SubscribeToNetworkGatewayEvents(NetworkModel network)
     {
-        if (network == null)
+        // Each network is wired once, however often UpdateNetworks rebuilds the list; the table
+        // holds networks weakly, so ones dropped from the lists are still collected.
+        if (network == null || !_subscribedNetworks.TryAdd(network, network))
         {
             return;
         }
 
-        // Handlers here are lambdas and never removed, so each call on the same network adds
-        // another set and FilterNetworks then runs once per subscription.
         network.Gateways.CollectionChanged += (s, e) =>
         {
             // Runs for any gateway change, including removals, so a network whose last active
