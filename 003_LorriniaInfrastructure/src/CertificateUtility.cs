@@ -24,6 +24,14 @@ public static class CertificateUtility
 
         using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser, OpenFlags.ReadWrite))
         {
+          // The earlier certificates of this subject go, so a read finds only the value saved last.
+          foreach (var old in store.Certificates.Find(X509FindType.FindBySubjectName, subjectName, false))
+          {
+            if (string.Equals(old.GetNameInfo(X509NameType.SimpleName, false), subjectName, StringComparison.OrdinalIgnoreCase))
+            {
+              store.Remove(old);
+            }
+          }
           store.Add(cert);
         }
       }
@@ -42,7 +50,11 @@ public static class CertificateUtility
       using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser, OpenFlags.ReadOnly))
       {
         store.Open(OpenFlags.ReadOnly);
-        var certs = store.Certificates.Find(X509FindType.FindBySubjectName, subjectName, false);
+        // FindBySubjectName matches any subject containing the name; only this subject counts,
+        // newest first.
+        var certs = store.Certificates.Find(X509FindType.FindBySubjectName, subjectName, false)
+          .Where(c => string.Equals(c.GetNameInfo(X509NameType.SimpleName, false), subjectName, StringComparison.OrdinalIgnoreCase))
+          .OrderByDescending(c => c.NotBefore).ToList();
         if (certs.Count == 0)
         {
           return null;

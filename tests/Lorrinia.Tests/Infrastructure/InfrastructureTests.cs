@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Lorrinia.Entities.DTOs.Networks;
 using Lorrinia.Entities.Enums;
@@ -26,6 +27,29 @@ public class LogCryptoTests
         var blob = Convert.FromBase64String(record[(record.IndexOf(':') + 1)..]);
         blob[^1] ^= 1;
         Assert.Null(LogCrypto.OpenRecord($"{LogCrypto.Fingerprint(alice)}:{Convert.ToBase64String(blob)}", keys));
+    }
+}
+
+public class CertificateUtilityTests
+{
+    [Fact]
+    public async Task ReadReturnsTheLastValueSavedUnderThatSubjectOnly()
+    {
+        var subject = "lorrinia-test-" + Guid.NewGuid().ToString("N");
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser, OpenFlags.ReadWrite);
+        try
+        {
+            await CertificateUtility.SaveStringToCertificateStoreAsync("old", subject);
+            await CertificateUtility.SaveStringToCertificateStoreAsync("new", subject);
+            await CertificateUtility.SaveStringToCertificateStoreAsync("other", subject + "-other");
+
+            Assert.Equal("new", await CertificateUtility.ReadStringFromCertificateStoreAsync(subject));
+            Assert.Equal(2, store.Certificates.Find(X509FindType.FindBySubjectName, subject, false).Count);
+        }
+        finally
+        {
+            store.RemoveRange(store.Certificates.Find(X509FindType.FindBySubjectName, subject, false));
+        }
     }
 }
 
