@@ -53,9 +53,9 @@ public static class RegistryUtility
         WriteRegistryValue("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\CapabilityAccessManager\\ConsentStore\\location\\NonPackaged", "Value", "Allow", RegistryHive.CurrentUser);
         try
         {
-            // GetResults is called without awaiting, so it can throw if the request has not
-            // completed yet; the bare catch below swallows that.
-            if (WiFiAdapter.RequestAccessAsync().GetResults() != WiFiAccessStatus.Allowed)
+            // The request is waited for before its result is read, so a pending request is not
+            // mistaken for a failure.
+            if (WiFiAdapter.RequestAccessAsync().AsTask().GetAwaiter().GetResult() != WiFiAccessStatus.Allowed)
             {
                 throw new AccessDeniedException();
             }
@@ -87,9 +87,9 @@ public static class RegistryUtility
         using RegistryKey registryKey2 = registryKey?.OpenSubKey(subkey);
         if (valueName == null)
         {
-            // A null value name returns the key object, but the using declaration has already
-            // disposed it by the time the caller receives it.
-            return registryKey2;
+            // A null value name reads the key's default (unnamed) value, while the key is still
+            // open.
+            return registryKey2?.GetValue(null);
         }
 
         return registryKey2?.GetValue(valueName);

@@ -46,9 +46,9 @@ namespace Lorrinia.Infrastructure.Utilities
         /// </summary>
         public static void StartListening()
         {
-            // Cancelling any earlier token first stops a previous retry loop, so StartListening
-            // can be called again without two loops racing to set the shared notification handle.
-            _cancellationTokenSource?.SafeCancel();
+            // Stopping first cancels a previous retry loop and closes a registered handle, so
+            // StartListening can be called again without a second live registration.
+            StopListening();
             _cancellationTokenSource = new CancellationTokenSource();
             // The retry task is discarded rather than awaited, so StartListening returns at once
             // and errors stay inside the loop's own catch.
@@ -78,7 +78,7 @@ namespace Lorrinia.Infrastructure.Utilities
         /// </summary>
         /// <returns></returns>
         /// <exception cref="Exception"></exception>
-        public static WifiNetworkInfo GetConnectedNetworkInfo()
+        public static WifiNetworkInfo GetConnectedNetworkInfo(bool accessRequested = false)
         {
             // All three native resources start at zero so the finally block can tell which of them
             // were actually obtained and free only those.
@@ -186,13 +186,13 @@ namespace Lorrinia.Infrastructure.Utilities
                 // return type is not marked nullable.
                 return null;
             }
-            catch(AccessDeniedException)
+            catch(AccessDeniedException) when (!accessRequested)
             {
-                // After access is granted the whole query runs again; if access is denied again
-                // this recursion has no limit.
+                // After access is granted the whole query runs again, once; a second denial
+                // reaches the caller.
                 RegistryUtility.AllowWifiAccess();
 
-                return GetConnectedNetworkInfo();
+                return GetConnectedNetworkInfo(accessRequested: true);
             }
             finally
             {
