@@ -38,7 +38,7 @@ namespace Lorrinia.Infrastructure.Utilities
         var ips = obj["IPAddress"] as string[];
         if (ips is { Length: > 0 })
         {
-          return ips.First(ip => ip.Contains('.'));
+          return ips.FirstOrDefault(ip => ip.Contains('.'));
         }
       }
 
@@ -80,7 +80,7 @@ namespace Lorrinia.Infrastructure.Utilities
     {
       try
       {
-        var process = new Process
+        using var process = new Process
         {
           StartInfo =
           {
