@@ -32,13 +32,14 @@ namespace Lorrinia.Infrastructure.Utilities
         FileName = filename,
         WorkingDirectory = Environment.CurrentDirectory,
         Verb = "runas",
-        Arguments = args
+        Arguments = args,
+        UseShellExecute = true
       };
 
+      // The runas verb needs the shell, so a hidden process gets a hidden window instead of none.
       if (hidden)
       {
-        startInfo.CreateNoWindow = true;
-        startInfo.UseShellExecute = false;
+        startInfo.WindowStyle = ProcessWindowStyle.Hidden;
       }
 
       try
@@ -69,6 +70,7 @@ namespace Lorrinia.Infrastructure.Utilities
 
       foreach (var p in processes)
       {
+        using var _ = p;
         if (p.Id == Environment.ProcessId)
         {
           continue;
