@@ -10,7 +10,7 @@ public static class FileUtility
     try
     {
       var di = Path.GetDirectoryName(filePath);
-      if (Directory.Exists(di) == false)
+      if (string.IsNullOrEmpty(di) == false && Directory.Exists(di) == false)
       {
         Directory.CreateDirectory(di);
       }

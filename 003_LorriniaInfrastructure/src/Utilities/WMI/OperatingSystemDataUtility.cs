@@ -119,12 +119,9 @@ public static class OperatingSystemDataUtility
         // get collection
         var response = Wmi.Query(className: "Win32_BaseBoard");
 
-        // When no baseboard row exists, the method returns early and the BIOS fallback is skipped
-        // too.
-        if (response?.FirstOrDefault() is not { } motherboardClass)
-            return;
-
-        object serialValue = motherboardClass["SerialNumber"].Value;
+        // When no baseboard row exists, the serial reads as missing and the BIOS fallback below
+        // is used.
+        object serialValue = response?.FirstOrDefault()?["SerialNumber"].Value;
 
         // A literal "None" counts as no serial, so the code falls back to the BIOS query.
         if (serialValue is not null && (string)serialValue != "None")
