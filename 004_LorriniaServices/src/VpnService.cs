@@ -1417,7 +1417,10 @@ namespace Lorrinia.Services
             CurrentNetwork = null;
             _ = _logger.LogErrorAsync("Socket event received. Showing TitleRemovedNetworkAccess notification.");
             ShowErrorVpnConnection("TitleRemovedNetworkAccess", closable: true, message: "Message1");
-            WaitForDisconnectAsync(CurrentNetwork?.CancellationToken ?? CancellationToken.None).Wait();
+            // Awaited, not blocked on, and bounded at 5 s like the other teardowns, so a teardown
+            // that never reports Disconnected does not hold the revocation semaphore for good.
+            using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            await WaitForDisconnectAsync(wait.Token);
             // The first quick-access network, else the first network, becomes current; null when
             // none are left.
             CurrentNetwork = _networksService.QuickAccessNetworks.FirstOrDefault() ?? _networksService.Networks.FirstOrDefault();
