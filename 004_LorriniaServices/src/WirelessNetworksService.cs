@@ -100,7 +100,7 @@ public class WirelessNetworksService : IWirelessNetworksService, INotifyProperty
 
     // Only an explicit CanUserChange of false blocks the change. A null config or null flag allows
     // it.
-    if (_configurationService.UserConfig?.SSIDs.CanUserChange is not null
+    if (_configurationService.UserConfig?.SSIDs?.CanUserChange is not null
         and false) return false;
 
     var existingNetwork = TrustedNetworks.FirstOrDefault(n => n.Ssid == ConnectedNetwork);
@@ -139,7 +139,7 @@ public class WirelessNetworksService : IWirelessNetworksService, INotifyProperty
 
   public void RemoveFromTrustedNetworks(string networkSsid)
   {
-    if (_configurationService.UserConfig?.SSIDs.CanUserChange is not null
+    if (_configurationService.UserConfig?.SSIDs?.CanUserChange is not null
         and false) return;
 
     var networkToRemove = TrustedNetworks.FirstOrDefault(n => n.Ssid == networkSsid);
@@ -226,38 +226,43 @@ public class WirelessNetworksService : IWirelessNetworksService, INotifyProperty
 
   private void ReadNetworksFromFile()
   {
-    lock (_fileLock)
+    // Cleared first, so a missing file leaves the list empty.
+    Application.Current.Dispatcher.Invoke(() =>
     {
-      // Cleared first, so a missing file leaves the list empty.
-      Application.Current.Dispatcher.Invoke(() =>
+      TrustedNetworks.Clear();
+    });
+
+    try
+    {
+      if (!File.Exists(ApplicationConstants.NetworksConfigFile))
+        return;
+
+      string json;
+      // Only the read holds the file lock: the UI thread takes it in SyncTrustedNetworks, so
+      // waiting for the dispatcher while holding it would deadlock.
+      lock (_fileLock)
+        json = File.ReadAllText(ApplicationConstants.NetworksConfigFile);
+      var config = JsonSerializer.Deserialize<NetworksConfiguration>(json);
+
+      if (config?.TrustedNetworks != null)
       {
-        TrustedNetworks.Clear();
-      });
-
-      try
-      {
-        if (!File.Exists(ApplicationConstants.NetworksConfigFile))
-          return;
-
-        var json = File.ReadAllText(ApplicationConstants.NetworksConfigFile);
-        var config = JsonSerializer.Deserialize<NetworksConfiguration>(json);
-
-        if (config?.TrustedNetworks != null)
+        foreach (var ssid in config.TrustedNetworks)
         {
-          foreach (var ssid in config.TrustedNetworks)
+          Application.Current.Dispatcher.Invoke(() =>
           {
-            Application.Current.Dispatcher.Invoke(() =>
-            {
-              TrustedNetworks.Add(new WirelessNetwork(ssid));
-            });
-          }
+            TrustedNetworks.Add(new WirelessNetwork(ssid));
+          });
         }
       }
-      finally
-      {
-        // Raised even when the file is missing or unreadable.
-        OnPropertyChanged(nameof(TrustedNetworks));
-      }
+    }
+    catch (JsonException)
+    {
+      // A malformed file leaves the list empty.
+    }
+    finally
+    {
+      // Raised even when the file is missing or unreadable.
+      OnPropertyChanged(nameof(TrustedNetworks));
     }
   }
 
