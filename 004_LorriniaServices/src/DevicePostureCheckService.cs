@@ -95,9 +95,9 @@ namespace Lorrinia.Services
                 throw new DpcFailedException();
             }
 
-            // Only CONTINUOUSLY profiles schedule a re-run. Any other RunAt type leaves the timer
-            // as it is.
-            if (_dpcParams.RunAt.Type == "CONTINUOUSLY")
+            // Only CONTINUOUSLY profiles schedule a re-run. Any other RunAt type, or none, leaves
+            // the timer as it is.
+            if (_dpcParams.RunAt?.Type == "CONTINUOUSLY")
             {
                 await _logger.LogInfoAsync("DPC passed.");
                 _timer?.Dispose();
@@ -207,8 +207,10 @@ namespace Lorrinia.Services
         }
 
         /// <summary>
-        /// async void timer callback. The catch-all keeps a failed re-check, which throws
-        /// DpcFailedException, or a context fetch error from escaping onto the thread pool.
+        /// async void timer callback. The catches keep a failed re-check, which throws
+        /// DpcFailedException, or a context fetch error from escaping onto the thread pool. Any
+        /// error other than a failed check is logged and re-arms the timer, so continuous checking
+        /// goes on.
         /// </summary>
         private async void TimerCallback(object state)
         {
@@ -227,6 +229,12 @@ namespace Lorrinia.Services
                 var context = await ServiceLocator.GetAuthService().GetSignInContextAsync();
 
                 await RunDpcAsync(context, _cancellationToken);
+            }
+            catch (Exception ex) when (ex is not DpcFailedException)
+            {
+                await _logger.LogErrorAsync($"[DPC] Timed re-check failed: {ex.GetFullMessage()}");
+                if (_dpcParams?.RunAt?.Type == "CONTINUOUSLY")
+                    _timer?.Change((int)_dpcParams.RunAt.Interval * 1000 * 600, Timeout.Infinite);
             }
             catch
             {

@@ -26,6 +26,11 @@ namespace Lorrinia.Services
         private ILogger _logger;
 
         private CancellationTokenSource? _dnsCts;
+        /// <summary>
+        /// The latest evaluation. Each new one waits for it, so netsh and registry writes of two
+        /// evaluations never interleave.
+        /// </summary>
+        private Task _dnsTask = Task.CompletedTask;
 
         // Central configuration
         private const string _tcpipParametersKeyPath = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters";
@@ -57,8 +62,8 @@ namespace Lorrinia.Services
 
         public void Release()
         {
-            // Dropping the in-memory copy first means the restore uses only the durable backup, or
-            // an empty list when there is none.
+            // Dropping the in-memory copy first means the restore uses only the durable backup, and
+            // leaves the list alone when there is none.
             _previousDnsSuffixSearchList = null;
             ResetDnsSuffixSearchList();
         }
@@ -67,13 +72,20 @@ namespace Lorrinia.Services
 
         private void OnConnectionStateChanged(object? sender, ConnectionState state)
         {
-            // Cancelling the old source only stops a queued task that has not started yet. A task
-            // that is already running finishes, so two evaluations can overlap for a moment.
+            // Cancelling the old source skips an evaluation still waiting for its turn. One that is
+            // already running finishes before the next one starts.
             _dnsCts?.SafeCancel();
             _dnsCts = new CancellationTokenSource();
+            var token = _dnsCts.Token;
+            var previous = _dnsTask;
 
-            Task.Run(async () =>
+            _dnsTask = Task.Run(async () =>
             {
+                // WhenAny waits without rethrowing a failure of the previous evaluation.
+                await Task.WhenAny(previous);
+                if (token.IsCancellationRequested)
+                    return;
+
                 _ = _logger.LogInfoAsync($"[DIAG-DNS] OnConnectionStateChanged ENTER state={state} protocol={_vpnService?.VpnProtocol} useVpnDns={_configurationService.UseVpnDns}");
 
                 if (state == ConnectionState.Disconnected)
@@ -118,16 +130,22 @@ namespace Lorrinia.Services
                         }
                     }
                 }
-            }, _dnsCts.Token);
+            });
         }
 
         private void OnPrivateDnsChanged(object? sender, bool state)
         {
             _dnsCts?.SafeCancel();
             _dnsCts = new CancellationTokenSource();
+            var token = _dnsCts.Token;
+            var previous = _dnsTask;
 
-            Task.Run(async () =>
+            _dnsTask = Task.Run(async () =>
             {
+                await Task.WhenAny(previous);
+                if (token.IsCancellationRequested)
+                    return;
+
                 // Only re-evaluate DNS while connected, so disconnected state is not altered
                 if (_vpnService.State != ConnectionState.Connected)
                     return;
@@ -155,7 +173,7 @@ namespace Lorrinia.Services
                     ResetDnsSuffixSearchList();
                     await ResetVpnAdapterSettings();
                 }
-            }, _dnsCts.Token);
+            });
         }
 
         /* Operations */
@@ -219,7 +237,10 @@ namespace Lorrinia.Services
             {
                 // Prefer the startup backup: a prior process may already have
                 // written the suffixes, making the live value an unsafe fallback.
-                var value = ReadOriginalSearchListBackup() ?? _previousDnsSuffixSearchList ?? string.Empty;
+                var value = ReadOriginalSearchListBackup() ?? _previousDnsSuffixSearchList;
+                // Without either copy no suffixes were merged, so the machine's list is left as is.
+                if (value == null)
+                    return;
 
                 RegistryUtility.WriteRegistryValue(_tcpipParametersKeyPath, "SearchList", value, Microsoft.Win32.RegistryHive.LocalMachine);
                 // The backup is removed only after a restore, so the next connect snapshots the

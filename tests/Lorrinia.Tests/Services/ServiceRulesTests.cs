@@ -1,9 +1,11 @@
 using Lorrinia.Entities.DTOs;
 using Lorrinia.Entities.DTOs.Auth;
 using Lorrinia.Entities.DTOs.Auth.UserConfig;
+using Lorrinia.Entities.DTOs.Dpc;
 using Lorrinia.Entities.Enums;
 using Lorrinia.Entities.Interfaces;
 using Lorrinia.Entities.Services;
+using Lorrinia.Infrastructure.Repositories;
 using Lorrinia.Services;
 using NSubstitute;
 
@@ -108,6 +110,61 @@ public class BannerServiceTests
 
         cts.Cancel();
         Assert.Null(banners.CurrentBannerContext);
+    }
+}
+
+public class VpnDnsServiceTests
+{
+    [Fact]
+    public async Task AnEvaluationWaitsForTheOneStillRunning()
+    {
+        var vpn = Substitute.For<IVpnService>();
+        var logger = Substitute.For<ILogger>();
+        var disconnectHandled = new TaskCompletionSource();
+        logger.When(l => l.LogInfoAsync(Arg.Is<string>(m => m.Contains("BRANCH: Disconnected")))).Do(_ => disconnectHandled.TrySetResult());
+        var connectReading = new TaskCompletionSource();
+        using var gate = new ManualResetEventSlim();
+        vpn.CurrentNetwork.Returns(_ => { connectReading.TrySetResult(); gate.Wait(); return null; });
+        new VpnDnsService(Substitute.For<IConfigurationService>(), vpn, logger).Initialize();
+
+        vpn.ConnectionStateChanged += Raise.Event<EventHandler<ConnectionState>>(vpn, ConnectionState.Connected);
+        await connectReading.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        vpn.ConnectionStateChanged += Raise.Event<EventHandler<ConnectionState>>(vpn, ConnectionState.Disconnected);
+        var overlapped = await Task.WhenAny(disconnectHandled.Task, Task.Delay(300)) == disconnectHandled.Task;
+        gate.Set();
+
+        Assert.False(overlapped);
+        await disconnectHandled.Task.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+}
+
+[Collection("Backend")]
+public class DevicePostureCheckServiceTests
+{
+    [Fact]
+    public async Task APassingProfileWithoutARunSchedule_EndsHealthy()
+    {
+        var client = Substitute.For<IApiClient>();
+        client.Get(default!).ReturnsForAnyArgs(client);
+        client.Patch(default!).ReturnsForAnyArgs(client);
+        client.WithAuthorizationToken(default!).ReturnsForAnyArgs(client);
+        client.WithHeader(default!, default!).ReturnsForAnyArgs(client);
+        client.WithJsonBody(default!).ReturnsForAnyArgs(client);
+        client.SendAsync<DpcParamsResponse>().ReturnsForAnyArgs(new DpcParamsResponse { Platforms = [new() { Type = "WINDOWS" }], RunAt = null! });
+        var factory = Substitute.For<IApiClientFactory>();
+        factory.Create().Returns(client);
+        DpcRepository.Initialize(factory);
+        try
+        {
+            var dpc = new DevicePostureCheckService(Substitute.For<ILogger>());
+            await dpc.RunDpcAsync(new SignInContext(), CancellationToken.None);
+
+            Assert.Equal(DpcStatus.Healthy, dpc.DpcStatus);
+        }
+        finally
+        {
+            ServiceLocator.InitializeRepositories();
+        }
     }
 }
 
