@@ -65,6 +65,9 @@ public class NetworkMonitoringService : INetworkMonitoringService
         // subscribe twice.
         StopMonitoring();
         _monitoringCts = new CancellationTokenSource();
+        // The loop keeps its own token: a later start replaces the field, and the loop must still
+        // see its own cancellation.
+        var token = _monitoringCts.Token;
         
         NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
         NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
@@ -73,27 +76,31 @@ public class NetworkMonitoringService : INetworkMonitoringService
         {
             try
             {
-                while (!_monitoringCts.Token.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     var isConnected = await CheckInternetConnectionAsync(true);
                     
                     // The event fires only when the state flips. Because _wasConnected starts
-                    // true, the first successful check raises nothing.
-                    if (isConnected != _wasConnected)
+                    // true, the first successful check raises nothing. The flip is taken under the
+                    // lock the offline confirmation uses, so only one of them raises it.
+                    bool flipped;
+                    lock (_stateLock)
                     {
+                        flipped = isConnected != _wasConnected;
                         _wasConnected = isConnected;
-                        InternetConnectionStateChaged?.Invoke(this, isConnected);
                     }
+                    if (flipped)
+                        InternetConnectionStateChaged?.Invoke(this, isConnected);
 
                     // While connected the poll runs every 5000 ms. After each failed check the
                     // delay doubles, 5000, 10000, 20000, 40000, and then stays at 60000.
                     _retryDelay = isConnected ? 5000 : Math.Min(_retryDelay * 2, _maxRetryDelay);
 
-                    await Task.Delay(_retryDelay, _monitoringCts.Token);
+                    await Task.Delay(_retryDelay, token);
                 }
             }
             catch { }
-        }, _monitoringCts.Token);
+        }, token);
     }
 
     public void StopMonitoring()
