@@ -53,10 +53,11 @@ namespace Lorrinia.Services
             // Drops the previous banner's registration so its token can no longer close the banner
             // being opened.
             _tokenRegistration?.Dispose();
-            // A null token leaves the registration null; this banner then closes only through
-            // CloseBanner.
-            _tokenRegistration = CurrentBannerContext.CancellationToken?.Register(CloseBanner);
             BannerOpened?.Invoke(this, bannerContext);
+            // Registered after BannerOpened, so an already-cancelled token closes the banner after
+            // it is announced. A null token leaves the registration null; this banner then closes
+            // only through CloseBanner.
+            _tokenRegistration = CurrentBannerContext.CancellationToken?.Register(CloseBanner);
         }
     }
 }

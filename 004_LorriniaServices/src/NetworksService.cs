@@ -566,12 +566,14 @@ public class NetworksService : INetworksService, INotifyPropertyChanged, IReleas
 
         // Throws FormatException when networkId is not a GUID string.
         var id = new Guid(networkId);
-        var network = QuickAccessNetworks.FirstOrDefault(n => n.Id == id)
-                    ?? Networks.FirstOrDefault(n => n.Id == id);
+        // The lists are bound to the UI, so they are read and the model is changed on the
+        // dispatcher thread, not on the socket thread that raised the event.
+        var network = Application.Current.Dispatcher.Invoke(() => QuickAccessNetworks.FirstOrDefault(n => n.Id == id)
+                    ?? Networks.FirstOrDefault(n => n.Id == id));
 
         if (network == null) return;
 
-        updateAction(network);
+        Application.Current.Dispatcher.Invoke(() => updateAction(network));
         // Removing and re-inserting at the same index makes bound views redraw the item. The call
         // returns without change for the list that does not hold it.
         UpdateNetworkInList(QuickAccessNetworks, network);
@@ -583,8 +585,9 @@ public class NetworksService : INetworksService, INotifyPropertyChanged, IReleas
 
     private void OnFirewallEvent(object? sender, SocketFirewallEventArgs e)
     {
-        var network = Networks.FirstOrDefault(n => n.Id == new Guid(e.NetworkId))
-                      ?? QuickAccessNetworks.FirstOrDefault(n => n.Id == new Guid(e.NetworkId));
+        // The lists are read on the dispatcher thread, which changes them.
+        var network = Application.Current.Dispatcher.Invoke(() => Networks.FirstOrDefault(n => n.Id == new Guid(e.NetworkId))
+                      ?? QuickAccessNetworks.FirstOrDefault(n => n.Id == new Guid(e.NetworkId)));
 
         if (network != null)
         {

@@ -25,7 +25,7 @@ public class VpnConfigService : IVpnConfigService
 
         var replacement = "0.0.0.0/1,128.0.0.0/1";
         response = Regex.Replace(response,
-            @"(?<=AllowedIPs\s*=\s*[^,]*,?)0\.0\.0\.0/0",
+            @"(?<=AllowedIPs\s*=(?:[^,\r\n]*,)*\s*)0\.0\.0\.0/0",
             replacement);
 
         var configFileName = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Lorrinia.conf");
