@@ -44,7 +44,7 @@ public class WireGuardClient : VpnClient<WireGuardConfig>
             if (_state != value)
             {
                 _state = value;
-                StateReceived(this, State);
+                StateReceived?.Invoke(this, State);
             }
         }
     }
@@ -87,7 +87,7 @@ public class WireGuardClient : VpnClient<WireGuardConfig>
         // and no second service is added.
         if (State != VpnState.DISCONNECTED)
         {
-            StateReceived(this, State);
+            StateReceived?.Invoke(this, State);
             return;
         }
 
@@ -121,7 +121,7 @@ public class WireGuardClient : VpnClient<WireGuardConfig>
     {
         if (!State.IsActive())
         {
-            StateReceived(this, State);
+            StateReceived?.Invoke(this, State);
             return;
         }
 
@@ -138,7 +138,7 @@ public class WireGuardClient : VpnClient<WireGuardConfig>
 
     public override void RequestState()
     {
-        StateReceived(this, State);
+        StateReceived?.Invoke(this, State);
     }
 
     public static bool ArgsCheck(string[] args)
@@ -472,6 +472,11 @@ public class WireGuardClient : VpnClient<WireGuardConfig>
                 {
                     Win32.CloseServiceHandle(scmHandle);
                 }
+            }
+            else
+            {
+                // The service manager could not be opened; wait a round before trying again.
+                await Task.Delay(_stateCheckDelay * 2, token);
             }
         }
     }

@@ -1,3 +1,4 @@
+using VPNManager.Common;
 using VPNManager.WireGuard;
 
 namespace Lorrinia.Tests.VpnManager;
@@ -9,5 +10,18 @@ public class WireGuardClientTests
     public void ArgsCheckWithOtherArgumentsReturnsFalse()
     {
         Assert.False(WireGuardClient.ArgsCheck(["--background", "Lorrinia.conf", "42"]));
+    }
+
+    // Nobody listens to the states: the service can't be added here, and Connect ends DISCONNECTED
+    // without throwing.
+    [Fact]
+    public void ConnectWithoutStateSubscriberEndsDisconnected()
+    {
+        var config = new WireGuardConfig(Path.Combine(Path.GetTempPath(), "Lorrinia.conf"));
+        var client = new WireGuardClient(config, "Lorrinia", AppDomain.CurrentDomain.BaseDirectory);
+
+        client.Connect(config, CancellationToken.None);
+
+        Assert.Equal(VpnState.DISCONNECTED, client.State);
     }
 }
