@@ -20,7 +20,7 @@ namespace VPNManager.Common.TapHelpers
         public static readonly string WireguardAdapterName = "WireGuard Tunnel";
         private static string WireguardAdapterTag;
 
-        // IANA interface type "propVirtual", not named in NetworkInterfaceType
+        // IANA interface type "propVirtual" of the WireGuard adapter, not named in NetworkInterfaceType; the TAP adapter reports Ethernet
         private const NetworkInterfaceType PropVirtualInterfaceType = (NetworkInterfaceType)53;
 
 
@@ -37,7 +37,7 @@ namespace VPNManager.Common.TapHelpers
 
             // Get the list of network interfaces
             var adapter = NetworkInterface.GetAllNetworkInterfaces()
-                        .Where(a => a.NetworkInterfaceType == PropVirtualInterfaceType)
+                        .Where(a => a.NetworkInterfaceType == (protocol == VpnProtocol.OpenVPN ? NetworkInterfaceType.Ethernet : PropVirtualInterfaceType))
                         .FirstOrDefault(a => a.Description == adapterDescription
                             && (protocol != VpnProtocol.WireGuard || a.Name == WireguardAdapterTag));
 
@@ -84,7 +84,7 @@ namespace VPNManager.Common.TapHelpers
             try
             {
                 return Array.Find(NetworkInterface.GetAllNetworkInterfaces()
-                    , (adapter) => (adapter.NetworkInterfaceType == PropVirtualInterfaceType) && (adapter.Description == TapAdapterName)) != null;
+                    , (adapter) => (adapter.NetworkInterfaceType == NetworkInterfaceType.Ethernet) && (adapter.Description == TapAdapterName)) != null;
             }
             catch
             {
