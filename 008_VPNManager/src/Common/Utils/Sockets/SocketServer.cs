@@ -220,7 +220,7 @@ namespace VPNManager.Common.Utils.Sockets
                     break;
 
                 case "STATE":
-                    if (message.Value.ToString() == "WireGuard")
+                    if (message.Value?.ToString() == "WireGuard")
                     {
                         _wireGuardClient?.RequestState();
                     }
