@@ -155,7 +155,8 @@ namespace Lorrinia.Infrastructure.Utilities
     {
       return NetworkInterface.GetAllNetworkInterfaces()
           .Where(i => i.OperationalStatus == OperationalStatus.Up | ignoreStatus)
-          .Where(i => i.NetworkInterfaceType == VirtualInterfaceType)
+          // The WireGuard adapter is propVirtual; the TAP adapter reports Ethernet.
+          .Where(i => i.NetworkInterfaceType == (protocol == VpnProtocol.OpenVpn ? NetworkInterfaceType.Ethernet : VirtualInterfaceType))
           .FirstOrDefault(i => protocol switch
           {
             VpnProtocol.WireGuard => i.Name == "Lorrinia" && i.Description == "WireGuard Tunnel",
