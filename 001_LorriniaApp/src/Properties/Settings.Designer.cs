@@ -112,7 +112,7 @@ namespace Lorrinia.App.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("\"Default\"")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Default")]
         public string VpnProtocol {
             get {
                 return ((string)(this["VpnProtocol"]));
