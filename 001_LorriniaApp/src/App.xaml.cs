@@ -194,7 +194,14 @@ public partial class App: System.Windows.Application {
                     using NetworkStream clientStream = client.GetStream();
                     using StreamReader reader = new StreamReader(clientStream);
 
-                    string? activateIconMessage = reader.ReadLine();
+                    // A client that resets the connection before sending a whole line is skipped,
+                    // so the listener keeps serving later instances.
+                    string? activateIconMessage;
+                    try {
+                        activateIconMessage = reader.ReadLine();
+                    } catch (IOException) {
+                        continue;
+                    }
                     if (activateIconMessage is null)
                         continue;
 
@@ -220,7 +227,9 @@ public partial class App: System.Windows.Application {
                             }
                             MainWindow!.Activate();
                         });
-                    } catch { }
+                    } catch (Exception ex) {
+                        ServiceLocator.GetLogger().LogErrorAsync("Failed to handle the sign-in response: " + ex.GetFullMessage());
+                    }
                 }
             }) {
                 IsBackground = true
