@@ -78,12 +78,15 @@ namespace Lorrinia.App.Settings
         private void OnConfigurationChanged(object sender, PropertyChangedEventArgs e)
         {
             // Debounce
+            CancellationToken token;
             lock (_lock)
             {
                 // Each change cancels the previous wait, so a burst of changes gives one save. For
                 // example, changes at 0, 100 and 200 ms give a single save at about 550 ms.
                 _cancellationTokenSource.SafeCancel();
                 _cancellationTokenSource = new CancellationTokenSource();
+                // Taken here, so a run that starts after a later change still waits on its own token.
+                token = _cancellationTokenSource.Token;
             }
 
             Task.Run(async () =>
@@ -92,7 +95,7 @@ namespace Lorrinia.App.Settings
                 {
                     // A cancelled delay throws TaskCanceledException, which ends this run without
                     // saving.
-                    await Task.Delay(350, _cancellationTokenSource.Token);
+                    await Task.Delay(350, token);
                     SaveSettings();
                 }
                 catch (TaskCanceledException)
@@ -164,11 +167,12 @@ namespace Lorrinia.App.Settings
                 );
 
                 // Cleanup runs only when an older config was found, so with none nothing is
-                // deleted. Removing the old folders also keeps the next start from migrating again
-                // over newer changes.
+                // deleted. An old folder whose delete failed is found again, but once this version
+                // has saved a user.config of its own it is not migrated again over newer changes.
                 if (previousConfig != null)
                 {
-                    MigrateSettingsFromPreviousVersion(previousConfig);
+                    if (!File.Exists(userConfig.FilePath))
+                        MigrateSettingsFromPreviousVersion(previousConfig);
                     CleanupPreviousVersionFolders(localAppDataPath!, settingsBaseFolder!);
                 }
             }
@@ -256,11 +260,17 @@ namespace Lorrinia.App.Settings
                             var property = Properties.Settings.Default.GetType().GetProperty(name);
                             if (property != null)
                             {
-                                // A value that fails to convert throws and ends the loop. Earlier
-                                // entries stay set in memory but are not saved here, and the error
-                                // is logged below.
-                                var convertedValue = Convert.ChangeType(value, property.PropertyType);
-                                property.SetValue(Properties.Settings.Default, convertedValue);
+                                // A value that fails to convert keeps its current value and is
+                                // logged; the other entries are still migrated and saved.
+                                try
+                                {
+                                    var convertedValue = Convert.ChangeType(value, property.PropertyType);
+                                    property.SetValue(Properties.Settings.Default, convertedValue);
+                                }
+                                catch (Exception ex)
+                                {
+                                    _logger.LogErrorAsync($"Failed to apply previous version setting {name}: {ex.Message}");
+                                }
                             }
                         }
                     }
@@ -314,7 +324,8 @@ namespace Lorrinia.App.Settings
                                         try
                                         {
                                             // A failed delete is ignored. The folder then survives
-                                            // and is found again on the next start.
+                                            // and is found again on the next start, which only
+                                            // retries the delete.
                                             Directory.Delete(versionFolder, recursive: true);
                                         }
                                         catch
