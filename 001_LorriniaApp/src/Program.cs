@@ -36,9 +36,7 @@ class Program {
         if (string.IsNullOrEmpty(exePath))
             return;
 
-        var startInfo = new ProcessStartInfo {
-            FileName = exePath,
-            Arguments = string.Join(" ", args),
+        var startInfo = new ProcessStartInfo(exePath, args) {
             UseShellExecute = true,
             Verb = "runas"
         };

@@ -64,7 +64,10 @@ public partial class MainWindow : Window
     }
 
     private void OnMouseLeftButtonUp(object sender, MouseButtonEventArgs e) {
-        var screen = Screen.FromHandle(new WindowInteropHelper(this).Handle).WorkingArea;
+        // The working area is in device pixels; Left, Top, Width and Height are in device-independent units.
+        var area = Screen.FromHandle(new WindowInteropHelper(this).Handle).WorkingArea;
+        var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+        var screen = new Rect(area.Left / dpi.DpiScaleX, area.Top / dpi.DpiScaleY, area.Width / dpi.DpiScaleX, area.Height / dpi.DpiScaleY);
         var left = Left;
         var top = Top;
         var right = left + Width;
