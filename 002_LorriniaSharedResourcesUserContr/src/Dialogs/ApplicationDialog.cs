@@ -20,6 +20,7 @@ public partial class ApplicationDialog : Window, INotifyPropertyChanged
     {
         Owner = owner;
         owner.LocationChanged += OnLocationChanged;
+        Closed += (sender, e) => owner.LocationChanged -= OnLocationChanged;
         DataContext = _dialogContext = context;
         InitializeComponent();
     }

@@ -45,10 +45,17 @@ public partial class LogsWindow : Window
         if (!File.Exists(logPath))
             File.Create(logPath).Dispose();
 
-        logTextBoxes[index].Text = File.ReadAllText(logPath, Encoding.UTF8);
-        // This is a byte offset, not a character count. For example, if the file grows from 1200
-        // to 1500 bytes, the next read takes only those 300 bytes.
-        lastPositions[index] = new FileInfo(logPath).Length;
+        // FileShare.ReadWrite, as in AppendNewLines, so a log the tunnel or backend holds open for
+        // writing can still be read.
+        using (var stream = new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+        using (var reader = new StreamReader(stream, Encoding.UTF8))
+        {
+            logTextBoxes[index].Text = reader.ReadToEnd();
+            // This is a byte offset, not a character count. For example, if the file grows from 1200
+            // to 1500 bytes, the next read takes only those 300 bytes. It is where the read stopped,
+            // so bytes a writer adds meanwhile are read next time.
+            lastPositions[index] = stream.Position;
+        }
 
         var watcher = new FileSystemWatcher(Path.GetDirectoryName(logPath), Path.GetFileName(logPath))
         {
@@ -87,7 +94,7 @@ public partial class LogsWindow : Window
                 string newLines = reader.ReadToEnd();
                 logTextBoxes[index].AppendText(newLines);
                 logTextBoxes[index].ScrollToEnd();
-                lastPositions[index] = stream.Length;
+                lastPositions[index] = stream.Position;
             }
         }
         catch {}

@@ -16,6 +16,7 @@ public partial class NetworkNotification : Window
     {
         Owner = owner;
         owner.LocationChanged += OnLocationChanged;
+        Closed += (sender, e) => owner.LocationChanged -= OnLocationChanged;
         InitializeComponent();
     }
 

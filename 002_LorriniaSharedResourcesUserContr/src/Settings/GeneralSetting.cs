@@ -33,11 +33,10 @@ public partial class GeneralSetting : UserControl
     nameof(Overrided), typeof(bool), typeof(GeneralSetting), new PropertyMetadata(false, OnOverridedChanged));
 
     /// <summary>
-    /// This property has no change callback. A new caption reaches the tooltip only when Overrided
-    /// or IsSetByAdmin next changes.
+    /// Shares Overrided's change callback, so a new caption rebuilds the tooltip text too.
     /// </summary>
     public static readonly DependencyProperty OverridedCaptionProperty = DependencyProperty.Register(
-        nameof(OverridedCaption), typeof(string), typeof(GeneralSetting), new PropertyMetadata("Always-on VPN"));
+        nameof(OverridedCaption), typeof(string), typeof(GeneralSetting), new PropertyMetadata("Always-on VPN", OnOverridedChanged));
 
     public static readonly DependencyProperty DimTitleWhenOverridedProperty = DependencyProperty.Register(
     nameof(DimTitleWhenOverrided), typeof(bool), typeof(GeneralSetting), new PropertyMetadata(false));
