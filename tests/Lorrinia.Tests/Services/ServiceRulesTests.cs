@@ -28,7 +28,7 @@ public class ConfigurationServiceTests
             ProtocolTypes = [new NameValueType { Name = "OPENVPN" }, new NameValueType { Name = "WIREGUARD" }]
         });
         config.LoadSettings(alwaysOnVpn: true, automaticWiFiSecurity: false, trustedWiFiNetworks: false, connectOnLaunch: false,
-            notifications: true, automaticUpdates: false, crashReport: false, useVpnDns: false, vpnProtocol: "\"Default\"");
+            notifications: true, automaticUpdates: false, crashReport: false, useVpnDns: false, vpnProtocol: "Default");
 
         Assert.True(config.AlwaysOnVpn);
         Assert.True(config.ConnectOnLaunch);
