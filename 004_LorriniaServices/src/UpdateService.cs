@@ -183,7 +183,8 @@ public class UpdateService : IUpdateService
 
     private void RunSilentUpdate()
     {
-        if (!_isUpdateRunning)
+        // Checked and set in one step, so a timer tick and a socket push arriving together start one download.
+        if (!Interlocked.Exchange(ref _isUpdateRunning, true))
         {
             if (_downloadCancellationTokenSource == null)
                 _downloadCancellationTokenSource = new CancellationTokenSource();
@@ -193,8 +194,6 @@ public class UpdateService : IUpdateService
                 _bannerContext.IsProcessing = true;
                 _bannerContext.CancellationToken = _downloadCancellationTokenSource.Token;
             }
-
-            _isUpdateRunning = true;
 
             _ = DownloadActualVersion(_setupUrl!, _downloadCancellationTokenSource.Token);
         }
@@ -227,6 +226,8 @@ public class UpdateService : IUpdateService
         _isUpdateRunning = false;
 
         _downloadCancellationTokenSource?.SafeCancel();
+        // The next update needs a fresh source; the cancelled one would cancel its download at once.
+        _downloadCancellationTokenSource = null;
     }
 
     private void StartUpdateTimer()
@@ -245,7 +246,8 @@ public class UpdateService : IUpdateService
 
         if (await CheckForUpdates())
         {
-            RunSilentUpdate();
+            // The update policy decides, as after the first check: notify only, or install silently.
+            await RunUpdateProcedureAsync();
         }
     }
 
@@ -273,7 +275,9 @@ public class UpdateService : IUpdateService
     {
         try
         {
-            if (SetupVersion is null && !await CheckForUpdates())
+            // A push can come before any check, or after one that found nothing newer: the download
+            // runs only for a newer version than this one.
+            if (!await CheckForUpdates())
                 return;
             url ??= _setupUrl!;
 
@@ -316,13 +320,19 @@ public class UpdateService : IUpdateService
         }
         catch (TaskCanceledException)
         {
-            _isUpdateRunning = false;
             await _logger.LogInfoAsync("Download cancelled");
         }
         catch (Exception ex)
         {
-            _isUpdateRunning = false;
             await _logger.LogErrorAsync($"[SETUP EXCEPTION]\n{ex}");
+        }
+        finally
+        {
+            // Every way out ends this run, so a later check, push or button can start another, and
+            // the banner shows its buttons again instead of the progress.
+            _isUpdateRunning = false;
+            if (_bannerContext != null)
+                _bannerContext.IsProcessing = false;
         }
     }
 
