@@ -103,13 +103,12 @@ namespace Lorrinia.Services
         private async void ProcessQueue()
         {
             // Only one loop drains the queue. Later callers just enqueue, and the running loop
-            // picks up their items.
-            if (_processing)
+            // picks up their items. The flag is checked and set in one step, as callers come from
+            // several threads.
+            if (Interlocked.Exchange(ref _processing, true))
             {
                 return;
             }
-
-            _processing = true;
 
             while (_notificationsQueue.TryDequeue(out var notification))
             {
@@ -117,11 +116,16 @@ namespace Lorrinia.Services
                 // the next is raised.
                 await _semaphore.WaitAsync();
 
+                // A Release given while nothing was shown is dropped, so it can't end this
+                // notification at once.
+                _releaseEvent.Reset();
                 NotificationRaised?.Invoke(this, notification);
 
-                // The auto-reset event wakes a single waiter per Set. A Release with nothing shown
-                // is kept and ends the next notification at once.
-                var closeTask = Task.Run(() => _releaseEvent.WaitOne());
+                // The auto-reset event wakes a single waiter per Set. The waiter also ends with the
+                // notification's token, so no leftover waiter takes the Set meant for a later one.
+                var closeTask = Task.Run(() => WaitHandle.WaitAny(notification.CancellationToken is { } token
+                    ? [_releaseEvent, token.WaitHandle]
+                    : [_releaseEvent]));
                 // Without a cancellation token the lifetime task never completes, so only Close or
                 // a user close ends that notification.
                 var lifeTimeTask = notification.CancellationToken?.WaitHandle != null
@@ -134,6 +138,12 @@ namespace Lorrinia.Services
             }
 
             _processing = false;
+
+            // An item enqueued just as the loop ended found it still running: drain it now.
+            if (!_notificationsQueue.IsEmpty)
+            {
+                ProcessQueue();
+            }
         }
 
         /// <summary>
