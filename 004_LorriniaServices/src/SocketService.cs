@@ -41,6 +41,8 @@ public class SocketService : ISocketService
     // transition events arrive at once.
     private DateTime? _lastSocketDialAt;
     private static readonly TimeSpan _socketDialCooldown = TimeSpan.FromSeconds(5);
+    // Serialises the redials, so two of them can't both replace the socket.
+    private readonly object _dialLock = new();
 
     public event EventHandler<SocketNetworkEvent>? RemoveNetworkEvent;
     public event EventHandler<SocketFirewallEventArgs>? FirewallEvent;
@@ -109,6 +111,9 @@ public class SocketService : ISocketService
             return;
         }
 
+        // The socket this reconnect is for: a dial meanwhile replaces it and makes this one stale.
+        var socket = _webSocket;
+
         // Every reconnect waits 60 s first. A cancelled token throws here, so nothing is dialled
         // after sign-out.
         await Task.Delay(_reconnectDelay, _authCancellationToken);
@@ -125,7 +130,16 @@ public class SocketService : ISocketService
             return;
         }
 
-        Connect(context);
+        lock (_dialLock)
+        {
+            // Another dial came first (the other handler of the same drop, or a re-establish), or
+            // the socket is open: dialling would replace an open socket without closing it.
+            if (_webSocket != socket || _webSocket is { ReadyState: WebSocketState.Open })
+            {
+                return;
+            }
+            Connect(context);
+        }
     }
 
     /// <inheritdoc />
@@ -252,9 +266,13 @@ public class SocketService : ISocketService
                 return;
             }
             // Close the old socket before building a new one. Its OnClose handler is removed
-            // first, so only this path dials and no second delayed reconnect runs.
-            Disconnect();
-            Connect(signInContext);
+            // first, so only this path dials and no second delayed reconnect runs. The lock keeps a
+            // concurrent re-establish or reconnect from dialling beside it.
+            lock (_dialLock)
+            {
+                Disconnect();
+                Connect(signInContext);
+            }
         }
         catch (Exception ex)
         {
@@ -417,9 +435,10 @@ public class SocketService : ISocketService
         if (string.IsNullOrEmpty(message) || message == "\n")
             return;
         
-        // Matched by substring, not by command. Each match sends a new SUBSCRIBE with a new id and
-        // restarts the ping timer.
-        if (message.Contains("CONNECTED"))
+        // Matched by command, as MESSAGE below, so a MESSAGE that mentions it (a DISCONNECTED status)
+        // doesn't subscribe again. Each CONNECTED sends a new SUBSCRIBE with a new id and restarts the
+        // ping timer.
+        if (message.StartsWith("CONNECTED"))
         {
             _logger.LogInfoAsync("Socket: connected (STOMP CONNECTED)");
             OnConnectedMessage();
@@ -433,7 +452,7 @@ public class SocketService : ISocketService
             // handle specific message types by substring matching
             if (message.Contains("SIGN_OUT"))
             {
-                var jsonSignOut = GetJsonFromMessage(message);
+                using var jsonSignOut = GetJsonFromMessage(message);
                 if (jsonSignOut == null) return;
 
                 var hasLimit = false;
@@ -465,7 +484,7 @@ public class SocketService : ISocketService
             }
             else if (message.Contains("REMOVE_GATEWAY_ACCESS"))
             {
-                var jsonRemoveGateways = GetJsonFromMessage(message);
+                using var jsonRemoveGateways = GetJsonFromMessage(message);
                 if (jsonRemoveGateways == null) return;
 
                 if (jsonRemoveGateways.RootElement.TryGetProperty("payload", out var payloadElement) && payloadElement.TryGetProperty("networkId", out var networkIdElement) && payloadElement.TryGetProperty("gatewayIds", out var gatewayIdsElement) && gatewayIdsElement.ValueKind == JsonValueKind.Array)
@@ -482,7 +501,7 @@ public class SocketService : ISocketService
             }
             else if (message.Contains("REMOVE_NETWORK_ACCESS"))
             {
-                var jsonRemoveNetwork = GetJsonFromMessage(message);
+                using var jsonRemoveNetwork = GetJsonFromMessage(message);
                 if (jsonRemoveNetwork == null) return;
 
                 if (jsonRemoveNetwork.RootElement.TryGetProperty("payload", out var payloadElement) && payloadElement.TryGetProperty("networkIds", out var networkIdsElement) && networkIdsElement.ValueKind == JsonValueKind.Array)
@@ -512,7 +531,7 @@ public class SocketService : ISocketService
             }
             else if (message.Contains("SPLIT_TUNNELING_CHANGE"))
             {
-                var jsonSplitTunneling = GetJsonFromMessage(message);
+                using var jsonSplitTunneling = GetJsonFromMessage(message);
                 if (jsonSplitTunneling == null) return;
 
                 if (jsonSplitTunneling.RootElement.TryGetProperty("payload", out var payloadElement) &&
@@ -530,7 +549,7 @@ public class SocketService : ISocketService
             }
             else if (message.Contains("PRIVATE_DNS_CHANGE"))
             {
-                var jsonPrivateDns = GetJsonFromMessage(message);
+                using var jsonPrivateDns = GetJsonFromMessage(message);
                 if (jsonPrivateDns == null) return;
 
                 if (jsonPrivateDns.RootElement.TryGetProperty("payload", out var payloadElement) &&
@@ -611,7 +630,7 @@ public class SocketService : ISocketService
 
     private void HandleFirewallMessage(string message)
     {
-        var json = GetJsonFromMessage(message);
+        using var json = GetJsonFromMessage(message);
         if (json == null) return;
 
         if (json.RootElement.TryGetProperty("payload", out var payloadElement) &&
