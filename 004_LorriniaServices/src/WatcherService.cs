@@ -43,7 +43,7 @@ public class WatcherService(ILogger logger)
 
     try
     {
-      Process process = Process.Start(startInfo) ?? throw new InvalidOperationException("Failed to start the Watcher process.");
+      using Process process = Process.Start(startInfo) ?? throw new InvalidOperationException("Failed to start the Watcher process.");
       // The launched process must exit within 20 s; a process still running then is killed and
       // counted as a failed start.
       if (!process.WaitForExit(20000))
@@ -72,6 +72,8 @@ public class WatcherService(ILogger logger)
   {
     // Cancel the monitor first so the loop does not see the stopping service and relaunch it.
     _cancellationTokenSource?.Cancel();
+    // Waits for the loop to end its iteration, so it no longer uses the controller disposed below.
+    try { _monitorTask?.Wait(); } catch (AggregateException) { }
 
     if (_watchdogService == null) return;
 
@@ -112,7 +114,8 @@ public class WatcherService(ILogger logger)
       {
         try
         {
-          _watchdogService = new ServiceController(ServiceName);
+          // One controller serves every poll; Refresh below makes the next Status read current.
+          _watchdogService ??= new ServiceController(ServiceName);
 
           var status = _watchdogService.Status;
 
