@@ -195,6 +195,8 @@ public class NotificationServiceTests
         connectivity.GoOffline();
 
         Assert.Equal(NotificationType.NetworkError, Assert.Single(raised).Type);
+        // The notice stays until closed; closing it lets the queue's loop end with the test.
+        notifications.OnNotificationClosedByUser();
     }
 
     [Fact]
@@ -213,3 +215,57 @@ public class NotificationServiceTests
         Assert.Equal(["shown", "last"], raised);
     }
 }
+
+#region Notification release and update runs
+
+public class NotificationReleaseTests
+{
+    [Fact]
+    public async Task NeitherAReleaseWithNothingShownNorTheWaiterOfANoticeEndedByItsToken_EndsALaterNotice()
+    {
+        var network = Substitute.For<INetworkMonitoringService>();
+        network.CheckInternetConnectionAsync(Arg.Any<bool>()).Returns(true);
+        var notifications = new NotificationService(network);
+        var raised = new SemaphoreSlim(0);
+        notifications.NotificationRaised += (_, _) => raised.Release();
+
+        // Offline with nothing shown: Close releases nothing, and the network-down notice stays.
+        network.InternetConnectionStateChaged += Raise.Event<EventHandler<bool>>(network, false);
+        notifications.SendNotification(new NotificationContext { Message = "next", Type = NotificationType.Warning });
+        notifications.SendNotification(new NotificationContext { Message = "last", Type = NotificationType.Warning });
+        Assert.True(await raised.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.False(await raised.WaitAsync(1000));
+
+        // Back online the notice ends through its token; the user's close then ends the next one.
+        network.InternetConnectionStateChaged += Raise.Event<EventHandler<bool>>(network, true);
+        Assert.True(await raised.WaitAsync(TimeSpan.FromSeconds(5)));
+        notifications.OnNotificationClosedByUser();
+        Assert.True(await raised.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+}
+
+[Collection("Backend")]
+public class UpdateRunTests
+{
+    [Fact]
+    public async Task APushWhileNothingNewerIsOffered_EndsItsRun_AndTheNextPushAsksTheBackendAgain()
+    {
+        var socket = Substitute.For<ISocketService>();
+        var updates = new UpdateService(Substitute.For<IConfigurationService>(), Substitute.For<INotificationService>(),
+            Substitute.For<IBannerService>(), Substitute.For<IAuthService>(), socket, Substitute.For<ILogger>());
+        var checks = 0;
+        updates.UpdateAvailableChanged += (_, _) => Interlocked.Increment(ref checks);
+
+        // The stand-in backend offers 1.0.0.0, older than the running version.
+        for (var i = 0; i < 100 && Volatile.Read(ref checks) < 2; i++)
+        {
+            socket.NewVersionEvent += Raise.Event();
+            await Task.Delay(50);
+        }
+
+        Assert.False(updates.IsUpdateAvailable);
+        Assert.True(Volatile.Read(ref checks) >= 2);
+    }
+}
+
+#endregion
