@@ -214,12 +214,7 @@ public class NotificationServiceTests
 
         Assert.Equal(["shown", "last"], raised);
     }
-}
 
-#region Notification release and update runs
-
-public class NotificationReleaseTests
-{
     [Fact]
     public async Task NeitherAReleaseWithNothingShownNorTheWaiterOfANoticeEndedByItsToken_EndsALaterNotice()
     {
@@ -267,5 +262,3 @@ public class UpdateRunTests
         Assert.True(Volatile.Read(ref checks) >= 2);
     }
 }
-
-#endregion
