@@ -305,8 +305,8 @@ public class UpdateService : IUpdateService
                 }, cancellationToken);
             }
 
-            // Verify download completeness
-            if (File.Exists(_setupFilePath) && new FileInfo(_setupFilePath).Length == totalBytes)
+            // Verify download completeness; without a content length the finished copy is taken as whole
+            if (File.Exists(_setupFilePath) && (totalBytes is null || new FileInfo(_setupFilePath).Length == totalBytes))
             {
                 if (_bannerContext != null)
                     _bannerContext.ProcessingMessage = "Installing…";
