@@ -29,7 +29,9 @@ public class VpnConfigService : IVpnConfigService
             replacement);
 
         var configFileName = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Lorrinia.conf");
-        await FileUtility.SafeWriteAsync(configFileName, response);
+        // A config that can't be written is not dialled, so no earlier file is used in its place.
+        try { await FileUtility.SafeWriteAsync(configFileName, response); }
+        catch (Exception) { return (null, null); }
         return (configFileName, response.ParseIpAddress());
     }
 
@@ -55,7 +57,8 @@ public class VpnConfigService : IVpnConfigService
 
         var configFileName = System.IO.Path.Combine(directory,
             System.IO.Path.GetRandomFileName().Replace(".", string.Empty) + ".ovpn");
-        await FileUtility.SafeWriteAsync(configFileName, response);
+        try { await FileUtility.SafeWriteAsync(configFileName, response); }
+        catch (Exception) { return null; }
         var config = new OpenVpnConfigFiles(configFileName);
 
         var availablePort = GetAvailablePort();

@@ -17,9 +17,6 @@ public static class FileUtility
 
       await File.WriteAllTextAsync(filePath, text);
     }
-    catch (Exception)
-    {
-    }
     finally
     {
       Semaphore.Release();

@@ -25,6 +25,7 @@ namespace Lorrinia.Infrastructure.Utilities
         private static WlanNotificationCallback? notificationCallback;
         private static IntPtr hNotificationWlan = IntPtr.Zero;
         private static CancellationTokenSource? _cancellationTokenSource;
+        private static readonly object _listenLock = new object();
 
         /// <summary>
         /// retry delay in milliseconds
@@ -60,16 +61,20 @@ namespace Lorrinia.Infrastructure.Utilities
         /// </summary>
         public static void StopListening()
         {
-            // Cancelling ends a retry loop that is still waiting in Task.Delay; the handle is
-            // closed afterwards so the loop cannot reopen it.
-            _cancellationTokenSource?.SafeCancel();
-
-            if (hNotificationWlan != IntPtr.Zero)
+            // Cancelling ends a retry loop that is still waiting in Task.Delay. Under the lock the
+            // loop either stored its handle already, and it is closed here, or it sees the
+            // cancellation when it comes to store it and closes the handle itself.
+            lock (_listenLock)
             {
-                // Closing the client handle also ends the notification registration made on it, so
-                // no further ConnectedNetworkChanged events follow.
-                WlanCloseHandle(hNotificationWlan, IntPtr.Zero);
-                hNotificationWlan = IntPtr.Zero;
+                _cancellationTokenSource?.SafeCancel();
+
+                if (hNotificationWlan != IntPtr.Zero)
+                {
+                    // Closing the client handle also ends the notification registration made on it, so
+                    // no further ConnectedNetworkChanged events follow.
+                    WlanCloseHandle(hNotificationWlan, IntPtr.Zero);
+                    hNotificationWlan = IntPtr.Zero;
+                }
             }
         }
 
@@ -238,11 +243,12 @@ namespace Lorrinia.Infrastructure.Utilities
             // RETRY_DELAY_MS and try again until registration succeeds or the token is cancelled.
             while (!cancellationToken.IsCancellationRequested)
             {
+                // The handle stays local until registration succeeds, which is why every failure
+                // path below closes it and sets it back to zero.
+                var handle = IntPtr.Zero;
                 try
                 {
-                    // The result is written straight into the shared static field, which is why
-                    // every failure path below closes it and sets it back to zero.
-                    var ret = WlanOpenHandle(2, IntPtr.Zero, out _, out hNotificationWlan);
+                    var ret = WlanOpenHandle(2, IntPtr.Zero, out _, out handle);
 
                     if (ret is not 0)
                     {
@@ -255,7 +261,7 @@ namespace Lorrinia.Infrastructure.Utilities
                     notificationCallback = WlanNotificationHandler;
 
                     ret = WlanRegisterNotification(
-                        hNotificationWlan,
+                        handle,
                         WLAN_NOTIFICATION_SOURCE_ACM,
                         false,
                         notificationCallback,
@@ -267,10 +273,10 @@ namespace Lorrinia.Infrastructure.Utilities
                     if (ret is not 0)
                     {
                         // cleanup partial handle
-                        if (hNotificationWlan != IntPtr.Zero)
+                        if (handle != IntPtr.Zero)
                         {
-                            WlanCloseHandle(hNotificationWlan, IntPtr.Zero);
-                            hNotificationWlan = IntPtr.Zero;
+                            WlanCloseHandle(handle, IntPtr.Zero);
+                            handle = IntPtr.Zero;
                         }
 
                         // A cancelled token makes Task.Delay throw; the catch below then cleans up
@@ -280,16 +286,23 @@ namespace Lorrinia.Infrastructure.Utilities
                     }
 
                     // Registration succeeded, so the loop ends with the handle left open until
-                    // StopListening closes it.
+                    // StopListening closes it; after a StopListening that ran meanwhile it is
+                    // closed here.
+                    lock (_listenLock)
+                    {
+                        if (cancellationToken.IsCancellationRequested)
+                            WlanCloseHandle(handle, IntPtr.Zero);
+                        else
+                            hNotificationWlan = handle;
+                    }
                     break;
                 }
                 catch (Exception)
                 {
                     // cleanup partial handle
-                    if (hNotificationWlan != IntPtr.Zero)
+                    if (handle != IntPtr.Zero)
                     {
-                        WlanCloseHandle(hNotificationWlan, IntPtr.Zero);
-                        hNotificationWlan = IntPtr.Zero;
+                        WlanCloseHandle(handle, IntPtr.Zero);
                     }
 
                     // This delay sits outside the try block, so on cancellation its exception ends
