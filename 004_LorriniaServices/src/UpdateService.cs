@@ -214,8 +214,9 @@ public class UpdateService : IUpdateService
             FileName = "msiexec",
             Arguments = $"/i \"{_setupFilePath}\" INSTALLDIR=\"{installDir}\" LAUNCH_AFTER_INSTALL=\"yes\" INSTALL_DESKTOP_SHORTCUT=\"yes\" /quiet",
             Verb = "runas",
-            UseShellExecute = false,
-            CreateNoWindow = true
+            // The runas verb needs the shell; the quiet install shows no window of its own.
+            UseShellExecute = true,
+            WindowStyle = ProcessWindowStyle.Hidden
         };
 
         _logger.LogInfoAsync("Starting setup " + _setupFilePath + ". INSTALLDIR: " + installDir);
@@ -308,6 +309,10 @@ public class UpdateService : IUpdateService
             // Verify download completeness; without a content length the finished copy is taken as whole
             if (File.Exists(_setupFilePath) && (totalBytes is null || new FileInfo(_setupFilePath).Length == totalBytes))
             {
+                // The setup runs elevated, so only one signed by this program's publisher is run.
+                if (!SignatureUtility.IsSignedByThisPublisher(_setupFilePath!))
+                    throw new Exception("The setup file is not signed by this program's publisher.");
+
                 if (_bannerContext != null)
                     _bannerContext.ProcessingMessage = "Installing…";
 

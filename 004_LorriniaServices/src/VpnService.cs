@@ -739,7 +739,8 @@ namespace Lorrinia.Services
                 }
             }
             catch (OperationCanceledException) { }
-            catch (Exception) { }
+            // A failed registration lets the next Connected report of this connection register again.
+            catch (Exception) { _sessionRegisteredForCurrentConnection = false; }
             finally
             {
                 _createSessionCts = null;
