@@ -36,15 +36,23 @@ public class WireGuardClient : VpnClient<WireGuardConfig>
         {
             // While disconnecting, any active state is dropped so the background loops cannot turn
             // a teardown back into CONNECTING or CONNECTED. The event fires only on a real change.
-            if (_state == VpnState.DISCONNECTING && value.IsActive())
+            // The check and the change are made under the lock, so a loop's CONNECTED can't slip
+            // in after a DISCONNECTING set on another thread.
+            bool changed;
+            lock (_lock)
             {
-                return;
+                if (_state == VpnState.DISCONNECTING && value.IsActive())
+                {
+                    return;
+                }
+
+                changed = _state != value;
+                _state = value;
             }
 
-            if (_state != value)
+            if (changed)
             {
-                _state = value;
-                StateReceived?.Invoke(this, State);
+                StateReceived?.Invoke(this, value);
             }
         }
     }
@@ -465,8 +473,11 @@ public class WireGuardClient : VpnClient<WireGuardConfig>
                 {
                     break;
                 }
-                catch
+                catch (Exception e)
                 {
+                    // Any other failure is logged and the round is repeated after the usual wait.
+                    Log($"Exception caught: {e.Message}");
+                    await Task.Delay(_stateCheckDelay * 2, token);
                 }
                 finally
                 {
