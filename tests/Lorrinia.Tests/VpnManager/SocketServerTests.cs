@@ -30,7 +30,7 @@ public class SocketServerTests : IDisposable
         {
             CurrentDomainFolder = domainFolder,
             LocalStateFolder = stateFolder,
-            WireGuardcConfigFilename = "Lorrinia.conf",
+            WireGuardConfigFilename = "Lorrinia.conf",
             AppName = "Lorrinia",
             KillswitchAllowedApps = new(),
         });

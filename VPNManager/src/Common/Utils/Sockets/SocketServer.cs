@@ -32,7 +32,7 @@ namespace VPNManager.Common.Utils.Sockets
         public SocketServer(IPEndPoint endpoint, SocketServerParams parameters) : this(endpoint)
         {
             _localStateFolder = parameters.LocalStateFolder;
-            _wgConfigPath = Path.Combine(_localStateFolder, parameters.WireGuardcConfigFilename);
+            _wgConfigPath = Path.Combine(_localStateFolder, parameters.WireGuardConfigFilename);
             _openVpnClient = new OpenVpnClient(Path.Combine(parameters.CurrentDomainFolder, "OpenVPN", "openvpn.exe"));
             _openVpnClient.StateReceived += VpnClient_StateReceived;
             _openVpnClient.ErrorOccured += VpnClient_ErrorOccured;
@@ -333,7 +333,7 @@ namespace VPNManager.Common.Utils.Sockets
     {
         public bool UseIKEv2 { get; set; }
         public string CurrentDomainFolder { get; set; }
-        public string WireGuardcConfigFilename { get; set; }
+        public string WireGuardConfigFilename { get; set; }
         public string LocalStateFolder { get; set; }
         public string AppName { get; set; }
         public List<string> KillswitchAllowedApps { get; set; }
