@@ -5,7 +5,7 @@ namespace VPNManager.Common.TapHelpers
 {
     internal static class SystemCharacteristicsProvider
     {
-        internal static string GetArchitecturePefix() => RuntimeInformation.ProcessArchitecture switch
+        internal static string GetArchitecturePrefix() => RuntimeInformation.ProcessArchitecture switch
         {
             Architecture.X86 => "x86",
             Architecture.X64 => "x64",
