@@ -362,11 +362,11 @@ public class WireGuardClient : VpnClient<WireGuardConfig>
 
     private async Task MonitorServiceAsync(CancellationToken token, Adapter.Peer[] peers)
     {
-        string _tunnelName = Path.GetFileNameWithoutExtension(_config.ConfigFilePath);
+        string tunnelName = Path.GetFileNameWithoutExtension(_config.ConfigFilePath);
         int iteration = 0;
         while (!token.IsCancellationRequested)
         {
-            string serviceName = $"WireGuardTunnel: {_tunnelName}";
+            string serviceName = $"WireGuardTunnel: {tunnelName}";
 
             if (token.IsCancellationRequested)
             {
