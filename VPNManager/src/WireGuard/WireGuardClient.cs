@@ -389,10 +389,10 @@ public class WireGuardClient : VpnClient<WireGuardConfig>
 
                     try
                     {
-                        var q = new Win32.ServiceStatus();
-                        Win32.QueryServiceStatus(serviceHandle, q);
+                        var status = new Win32.ServiceStatus();
+                        Win32.QueryServiceStatus(serviceHandle, status);
 
-                        if (q.dwCurrentState != Win32.ServiceState.Running)
+                        if (status.dwCurrentState != Win32.ServiceState.Running)
                         {
                             throw new InvalidOperationException("Service is not running!");
                         }
