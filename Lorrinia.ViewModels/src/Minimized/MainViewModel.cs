@@ -51,8 +51,7 @@ public class MainViewModel : BaseViewModel
     {
         get
         {
-            var state = VpnService.State;
-            return state != ConnectionState.Disconnected || VpnService.IsReconnecting;
+            return VpnService.State != ConnectionState.Disconnected || VpnService.IsReconnecting;
         }
     }
 
