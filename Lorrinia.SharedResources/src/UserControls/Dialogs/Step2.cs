@@ -40,7 +40,7 @@ public partial class Step2 : Page
         e.Handled = regex.IsMatch(e.Text);
     }
 
-    private void PreviewKeyDown(object sender, KeyEventArgs e)
+    private void CodeInput_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         // Enter triggers the dialog's primary action through the context. Marking it Handled keeps
         // the TextBox from processing it.
