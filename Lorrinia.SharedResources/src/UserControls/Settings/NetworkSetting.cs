@@ -75,7 +75,7 @@ public partial class NetworkSetting : UserControl
     public bool IsAlwaysOn
     {
         get => (bool)GetValue(IsAlwaysOnProperty);
-        set { SetValue(IsAlwaysOnProperty, (bool)value); }
+        set { SetValue(IsAlwaysOnProperty, value); }
     }
 
     public NetworkSetting()
