@@ -16,6 +16,7 @@ using Lorrinia.App.Windows;
 using Lorrinia.Entities.DTOs;
 using Lorrinia.Entities.Enums;
 using Lorrinia.Entities.Services;
+using Lorrinia.Infrastructure.Constants;
 using Lorrinia.Infrastructure.Extensions;
 using Lorrinia.Infrastructure.Utilities;
 using Lorrinia.Infrastructure.Utilities.WMI;
@@ -93,7 +94,7 @@ public partial class App: System.Windows.Application {
 
         MainWindow = new MainWindow();
 
-        if (e.Args.Contains("--minimized")) _showMinimized = true;
+        if (e.Args.Contains(ApplicationConstants.MinimizedArg)) _showMinimized = true;
         else {
             _showMinimized = false;
             MainWindow.Show();
@@ -205,14 +206,14 @@ public partial class App: System.Windows.Application {
                     if (activateIconMessage is null)
                         continue;
 
-                    if (activateIconMessage.Equals("Activate")) {
+                    if (activateIconMessage.Equals(ApplicationConstants.ActivateMsg)) {
                         Dispatcher.Invoke(() => {
                             OnIconMouseDown(this, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
                         });
                         continue;
                     }
 
-                    if (activateIconMessage.Equals("Shutdown")) {
+                    if (activateIconMessage.Equals(ApplicationConstants.ShutdownMsg)) {
                         Dispatcher.Invoke(() => { ViewModelLocator.Instance.AppViewModel.Shutdown(); });
                         continue;
                     }

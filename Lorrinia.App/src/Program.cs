@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Principal;
 using Lorrinia.App.Utilities;
+using Lorrinia.Infrastructure.Constants;
 using VPNManager.WireGuard;
 
 namespace Lorrinia.App;
@@ -13,8 +14,8 @@ class Program {
 
         if (WireGuardClient.ArgsCheck(args)) return;
 
-        if (args.Contains("--restart")) {
-            SingleInstanceAppLock.SendSocketCommand("Shutdown");
+        if (args.Contains(ApplicationConstants.RestartArg)) {
+            SingleInstanceAppLock.SendSocketCommand(ApplicationConstants.ShutdownMsg);
             WaitForProcessTermination(15000);
             TerminateOrphanedOpenVpn();
         }
