@@ -16,7 +16,7 @@ class Program {
 
         if (args.Contains(ApplicationConstants.RestartArg)) {
             SingleInstanceAppLock.SendSocketCommand(ApplicationConstants.ShutdownMsg);
-            WaitForProcessTermination(15000);
+            WaitForProcessTermination(ApplicationConstants.RestartTerminationTimeout);
             TerminateOrphanedOpenVpn();
         }
 
@@ -72,7 +72,7 @@ class Program {
                     if (string.IsNullOrEmpty(path)) continue;
                     if (!path.StartsWith(processDir, StringComparison.OrdinalIgnoreCase)) continue;
                     proc.Kill();
-                    proc.WaitForExit(5000);
+                    proc.WaitForExit(ApplicationConstants.ProcessTerminationTimeout);
                 } catch { }
             }
         } catch { }
