@@ -197,29 +197,29 @@ public partial class App: System.Windows.Application {
 
                     // A client that resets the connection before sending a whole line is skipped,
                     // so the listener keeps serving later instances.
-                    string? activateIconMessage;
+                    string? command;
                     try {
-                        activateIconMessage = reader.ReadLine();
+                        command = reader.ReadLine();
                     } catch (IOException) {
                         continue;
                     }
-                    if (activateIconMessage is null)
+                    if (command is null)
                         continue;
 
-                    if (activateIconMessage.Equals(ApplicationConstants.ActivateMsg)) {
+                    if (command.Equals(ApplicationConstants.ActivateMsg)) {
                         Dispatcher.Invoke(() => {
                             OnIconMouseDown(this, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
                         });
                         continue;
                     }
 
-                    if (activateIconMessage.Equals(ApplicationConstants.ShutdownMsg)) {
+                    if (command.Equals(ApplicationConstants.ShutdownMsg)) {
                         Dispatcher.Invoke(() => { ViewModelLocator.Instance.AppViewModel.Shutdown(); });
                         continue;
                     }
 
                     try {
-                        var context = JsonSerializer.Deserialize<SignInContext>(JsonDocument.Parse(activateIconMessage)) ?? throw new InvalidOperationException("Context is null");
+                        var context = JsonSerializer.Deserialize<SignInContext>(JsonDocument.Parse(command)) ?? throw new InvalidOperationException("Context is null");
                         Dispatcher.Invoke(() => {
                             ServiceLocator.GetAuthService().ReceivedSignInResponse(context);
                             if (_showMinimized) {
