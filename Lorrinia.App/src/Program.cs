@@ -20,8 +20,8 @@ class Program {
             TerminateOrphanedOpenVpn();
         }
 
-        var loader = new SingleInstanceAppLock();
-        if (!loader.TryAcquireExclusiveLock(args)) return;
+        var appLock = new SingleInstanceAppLock();
+        if (!appLock.TryAcquireExclusiveLock(args)) return;
 
         StartApplication(args);
     }
