@@ -1469,7 +1469,7 @@ namespace Lorrinia.Services
             if (!configurationService.TrustedRouters) 
                 return false;
 
-            var macGateway = NetworkInterfaceUtility.GetGatewayMacAddress(NetworkInterfaceUtility.GetСurrentNetworkInterface());
+            var macGateway = NetworkInterfaceUtility.GetGatewayMacAddress(NetworkInterfaceUtility.GetCurrentNetworkInterface());
             if (string.IsNullOrEmpty(macGateway))
                 return false;
 

@@ -105,7 +105,7 @@ namespace Lorrinia.Infrastructure.Utilities
       }
     }
 
-    public static NetworkInterface? GetСurrentNetworkInterface()
+    public static NetworkInterface? GetCurrentNetworkInterface()
     {
       try
       {
