@@ -48,7 +48,7 @@ namespace Lorrinia.Infrastructure.Utilities
     public static (string InterfaceMacAddress, string InterfaceName) GetNetworkInterfaceProperties(NetworkInterface? networkInterface)
     {
       networkInterface = networkInterface ?? throw new InvalidOperationException("Failed to read current NetworkInterface info!");
-      return (MacAddress: string.Join("-", networkInterface.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2"))), Name: networkInterface.Name);
+      return (InterfaceMacAddress: string.Join("-", networkInterface.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2"))), InterfaceName: networkInterface.Name);
     }
 
     public static string? GetGatewayMacAddress(NetworkInterface? networkInterface)
