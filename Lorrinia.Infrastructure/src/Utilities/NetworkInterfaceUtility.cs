@@ -7,13 +7,14 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Lorrinia.Entities.Enums;
+using Lorrinia.Infrastructure.Constants;
 
 namespace Lorrinia.Infrastructure.Utilities
 {
   public static class NetworkInterfaceUtility
   {
     // IANA ifType 53 (propVirtual)
-    private const NetworkInterfaceType VirtualInterfaceType = (NetworkInterfaceType)53;
+    private const NetworkInterfaceType VirtualInterfaceType = (NetworkInterfaceType)ApplicationConstants.VpnAdapterType;
 
     [DllImport("iphlpapi.dll", EntryPoint = "GetBestInterface", CharSet = CharSet.Auto)]
     private static extern int GetBestInterface(uint destAddr, out uint bestIfIndex);
@@ -159,8 +160,8 @@ namespace Lorrinia.Infrastructure.Utilities
           .Where(i => i.NetworkInterfaceType == (protocol == VpnProtocol.OpenVpn ? NetworkInterfaceType.Ethernet : VirtualInterfaceType))
           .FirstOrDefault(i => protocol switch
           {
-            VpnProtocol.WireGuard => i.Name == "Lorrinia" && i.Description == "WireGuard Tunnel",
-            VpnProtocol.OpenVpn => i.Name.Contains("Lorrinia", StringComparison.OrdinalIgnoreCase) && i.Description.Contains("TAP", StringComparison.OrdinalIgnoreCase),
+            VpnProtocol.WireGuard => i.Name == "Lorrinia" && i.Description == ApplicationConstants.WireguardAdapterDescription,
+            VpnProtocol.OpenVpn => i.Name.Contains("Lorrinia", StringComparison.OrdinalIgnoreCase) && i.Description.Contains(ApplicationConstants.OpenVPNAdapterDescription, StringComparison.OrdinalIgnoreCase),
             _ => false
 
           });
