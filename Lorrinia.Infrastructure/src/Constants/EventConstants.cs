@@ -8,10 +8,10 @@ public static class EventConstants
 {
     public const string SignOut = "SIGN_OUT";
     public const string UserDelete = "USER_DELETE";
-    public const string DeviceDelite = "DEVICE_DELETE";
-    public const string RemoteGatewayAccess = "REMOVE_GATEWAY_ACCESS";
+    public const string DeviceDelete = "DEVICE_DELETE";
+    public const string RemoveGatewayAccess = "REMOVE_GATEWAY_ACCESS";
     public const string GrantGatewayAccess = "GRANT_GATEWAY_ACCESS";
-    public const string RemoteNetworkAccess = "REMOVE_NETWORK_ACCESS";
+    public const string RemoveNetworkAccess = "REMOVE_NETWORK_ACCESS";
     public const string GrantNetworkAccess = "GRANT_NETWORK_ACCESS";
     public const string FirewallEnableDisable = "FIREWALL_ENABLE_DISABLE";
     public const string PostureCheckProfileChange = "POSTURE_CHECK_PROFILE_CHANGE";
