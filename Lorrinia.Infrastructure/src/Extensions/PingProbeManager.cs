@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Lorrinia.Entities.DTOs.Networks;
 using Lorrinia.Entities.Models.Network;
 using Lorrinia.Entities.Services;
+using Lorrinia.Infrastructure.Constants;
 
 namespace Lorrinia.Infrastructure.Extensions;
 
@@ -22,7 +23,7 @@ public static class PingProbeManager
     /// One million ms marks a gateway as unreachable; any cached value at or above it counts as
     /// dead.
     /// </summary>
-    public const long FallbackTimeout = 1000000;
+    public const long FallbackTimeout = ApplicationConstants.UnreachableGatewayRtt;
 
     private static readonly ConcurrentDictionary<string, long> _latencyCache = new();
     /// <summary>
