@@ -94,7 +94,7 @@ namespace Lorrinia.Infrastructure.Utilities
             try
             {
                 // Open WLAN handle
-                var result = WlanOpenHandle(2, IntPtr.Zero, out _, out hClientHandle);
+                var result = WlanOpenHandle(WLAN_API_VERSION_2_0, IntPtr.Zero, out _, out hClientHandle);
 
                 switch (result)
                 {
@@ -248,7 +248,7 @@ namespace Lorrinia.Infrastructure.Utilities
                 var handle = IntPtr.Zero;
                 try
                 {
-                    var ret = WlanOpenHandle(2, IntPtr.Zero, out _, out handle);
+                    var ret = WlanOpenHandle(WLAN_API_VERSION_2_0, IntPtr.Zero, out _, out handle);
 
                     if (ret is not 0)
                     {
@@ -450,7 +450,7 @@ namespace Lorrinia.Infrastructure.Utilities
             /// padding.
             /// </summary>
             public uint uSSIDLength;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = DOT11_SSID_MAX_LENGTH)]
             public byte[] ucSSID; // the ssid bytes
 
             /// <summary>
@@ -636,7 +636,7 @@ namespace Lorrinia.Infrastructure.Utilities
             /// struct uses.
             /// </summary>
             public Guid InterfaceGuid; // WLAN_INTERFACE_INFO::InterfaceGuid
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = WLAN_MAX_NAME_LENGTH)]
             public string strInterfaceDescription;
             public WLAN_INTERFACE_STATE isState;
         }
