@@ -126,10 +126,10 @@ namespace Lorrinia.Infrastructure.Utilities
                 var interfaceList = new WLAN_INTERFACE_INFO_LIST(pInterfaceList);
 
                 // loop through wlan interfaces
-                foreach (var WLAN_INTERFACE_INFO in interfaceList.InterfaceInfo)
+                foreach (var interfaceInfo in interfaceList.InterfaceInfo)
                 {
                     // A copy is taken because WlanGetAvailableNetworkList needs the GUID by ref.
-                    var interfaceGuid = WLAN_INTERFACE_INFO.InterfaceGuid;
+                    var interfaceGuid = interfaceInfo.InterfaceGuid;
 
                     // skip and interfaces with no GUID (e.g. Intel Converged Security Management Engine)
                     if (interfaceGuid == Guid.Empty)
