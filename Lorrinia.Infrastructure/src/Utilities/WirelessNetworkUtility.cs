@@ -353,7 +353,7 @@ namespace Lorrinia.Infrastructure.Utilities
                 dwIndex = Marshal.ReadInt32(pList, ofs: 4);
 
                 // this array size should be number of items
-                InterfaceInfo = new WLAN_INTERFACE_INFO[(int)dwNumberOfItems];
+                InterfaceInfo = new WLAN_INTERFACE_INFO[dwNumberOfItems];
 
                 // the first element of the array is at offset 8,
                 // after the 2 integers that precede it
@@ -364,11 +364,10 @@ namespace Lorrinia.Infrastructure.Utilities
 
                 // For example, with an element size of 532, the third entry (i = 2) is read from 8
                 // + 2 * 532 = 1072 bytes past pList.
-                for (var i = 0; i < (int)dwNumberOfItems; i++)
+                for (var i = 0; i < dwNumberOfItems; i++)
                 {
                     // each element sits at the array start plus its index times the element size
-                    WLAN_INTERFACE_INFO wii = Marshal.PtrToStructure<WLAN_INTERFACE_INFO>(IntPtr.Add(pointer: pList, offset: offset + (i * elementSize)));
-                    InterfaceInfo[i] = wii;
+                    InterfaceInfo[i] = Marshal.PtrToStructure<WLAN_INTERFACE_INFO>(IntPtr.Add(pointer: pList, offset: offset + (i * elementSize)));
                 }
             }
         }
