@@ -19,24 +19,24 @@ public static class RegistryUtility
     {
         // Protocol key name under HKEY_CLASSES_ROOT; links of the form Lorrinia:... launch the
         // executable below.
-        string text = "Lorrinia";
-        using RegistryKey registryKey = Registry.ClassesRoot.OpenSubKey(text, writable: true) ?? Registry.ClassesRoot.CreateSubKey(text);
+        string scheme = "Lorrinia";
+        using RegistryKey registryKey = Registry.ClassesRoot.OpenSubKey(scheme, writable: true) ?? Registry.ClassesRoot.CreateSubKey(scheme);
         if (registryKey != null)
         {
-            registryKey.SetValue("", $"URL:{text} {"Protocol"}");
+            registryKey.SetValue("", $"URL:{scheme} Protocol");
             // An empty "URL Protocol" value is what marks this class key as a URL scheme; without
             // it the shell does not route links here.
             registryKey.SetValue("URL Protocol", "");
-            using (RegistryKey registryKey2 = registryKey.CreateSubKey("DefaultIcon"))
+            using (RegistryKey iconKey = registryKey.CreateSubKey("DefaultIcon"))
             {
                 // The ",1" suffix picks icon index 1 from the executable's resources.
-                registryKey2.SetValue("", exePath + ",1");
+                iconKey.SetValue("", exePath + ",1");
             }
 
-            using RegistryKey registryKey3 = registryKey.CreateSubKey("shell\\open\\command");
+            using RegistryKey commandKey = registryKey.CreateSubKey("shell\\open\\command");
             // The quoted "%1" passes the full clicked link as the first argument, intact even when
             // it contains spaces.
-            registryKey3.SetValue("", $"\"{exePath}\" \"%1\"");
+            commandKey.SetValue("", $"\"{exePath}\" \"%1\"");
         }
     }
 
