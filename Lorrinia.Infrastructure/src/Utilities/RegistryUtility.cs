@@ -81,18 +81,18 @@ public static class RegistryUtility
     {
         // Split into at most two parts, hive name and remainder, e.g.
         // "HKEY_CURRENT_USER\SOFTWARE\Lorrinia" gives "HKEY_CURRENT_USER" and "SOFTWARE\Lorrinia".
-        string[] array = key.Split('\\', 2);
-        RegistryKey registryKey = ParseRegistryHive(array[0]);
-        string subkey = ((array.Length > 1) ? array[1] : string.Empty);
-        using RegistryKey registryKey2 = registryKey?.OpenSubKey(subkey);
+        string[] parts = key.Split('\\', 2);
+        RegistryKey hiveKey = ParseRegistryHive(parts[0]);
+        string subkey = parts.Length > 1 ? parts[1] : string.Empty;
+        using RegistryKey registryKey = hiveKey?.OpenSubKey(subkey);
         if (valueName == null)
         {
             // A null value name reads the key's default (unnamed) value, while the key is still
             // open.
-            return registryKey2?.GetValue(null);
+            return registryKey?.GetValue(null);
         }
 
-        return registryKey2?.GetValue(valueName);
+        return registryKey?.GetValue(valueName);
     }
 
     // Check whether a registry value exists at <c>path</c>. Format is
