@@ -101,8 +101,7 @@ public static class RegistryUtility
     // exactly (case-insensitive).
     public static bool CheckRegistryValue(string path, string expectedData)
     {
-        string unusedDetail;
-        return CheckRegistryValue(path, expectedData, out unusedDetail);
+        return CheckRegistryValue(path, expectedData, out _);
     }
 
     // detail explains the outcome: the mismatch, or what was found.
