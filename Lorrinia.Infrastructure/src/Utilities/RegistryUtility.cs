@@ -191,14 +191,14 @@ public static class RegistryUtility
 
     private static void ReadFirstLaunchValues()
     {
-        string varVersion = ApplicationConstants.Version.ToString();
+        string currentVersion = ApplicationConstants.Version.ToString();
 
         string? registryValue = GetRegistryValue(@"HKEY_CURRENT_USER\SOFTWARE\Lorrinia", VersionRegistryValue) as string;
 
         // No stored version means a fresh install: first launch, not an update.
         if (registryValue == null)
         {
-            WriteRegistryValue(RegistryKeyPath, VersionRegistryValue, varVersion);
+            WriteRegistryValue(RegistryKeyPath, VersionRegistryValue, currentVersion);
             _isFirstLaunch = true;
             _isLaunchAfterUpdate = false;
             return;
@@ -206,9 +206,9 @@ public static class RegistryUtility
 
         // A different stored version counts as both first launch and launch after update; the new
         // version is stored so the next start reports neither.
-        if (registryValue != varVersion)
+        if (registryValue != currentVersion)
         {
-            WriteRegistryValue(RegistryKeyPath, VersionRegistryValue, varVersion);
+            WriteRegistryValue(RegistryKeyPath, VersionRegistryValue, currentVersion);
             _isFirstLaunch = true;
             _isLaunchAfterUpdate = true;
         }
