@@ -41,17 +41,17 @@ public static class TokenEncryptionUtility
                     {
                         using (var swEncrypt = new System.IO.StreamWriter(csEncrypt))
                         {
-                            string serializedCmis = JsonSerializer.Serialize(signInContext);
-                            swEncrypt.Write(serializedCmis);
+                            string serializedContext = JsonSerializer.Serialize(signInContext);
+                            swEncrypt.Write(serializedContext);
                         }
                         // The CryptoStream is flushed by disposing the StreamWriter above, so the
                         // final padded block is already in the memory stream here.
                         byte[] iv = aesAlg.IV;
-                        byte[] cmisBytes = msEncrypt.ToArray();
-                        var combinedBytes = new byte[iv.Length + cmisBytes.Length];
+                        byte[] cipherBytes = msEncrypt.ToArray();
+                        var combinedBytes = new byte[iv.Length + cipherBytes.Length];
 
                         Buffer.BlockCopy(iv, 0, combinedBytes, 0, iv.Length);
-                        Buffer.BlockCopy(cmisBytes, 0, combinedBytes, iv.Length, cmisBytes.Length);
+                        Buffer.BlockCopy(cipherBytes, 0, combinedBytes, iv.Length, cipherBytes.Length);
 
                         // Layout: 16-byte IV followed by the ciphertext, all Base64 encoded.
                         return Convert.ToBase64String(combinedBytes);
