@@ -28,8 +28,7 @@ public static class TokenEncryptionUtility
 
             using (Aes aesAlg = Aes.Create())
             {
-                byte[] AESKey = Convert.FromBase64String(key);
-                aesAlg.Key = AESKey;
+                aesAlg.Key = Convert.FromBase64String(key);
                 // A fresh random IV per call; it is stored in front of the ciphertext so
                 // decryption can recover it.
                 aesAlg.GenerateIV();
@@ -74,8 +73,7 @@ public static class TokenEncryptionUtility
 
             using (Aes aes = Aes.Create())
             {
-                byte[] AESKey = Convert.FromBase64String(secretKey);
-                aes.Key = AESKey;
+                aes.Key = Convert.FromBase64String(secretKey);
 
                 // The IV length comes from the AES block size: 128 / 8 = 16 bytes, matching what
                 // EncryptSignInContext prepends.
