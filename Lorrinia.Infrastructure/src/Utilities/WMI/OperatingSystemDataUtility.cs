@@ -136,12 +136,12 @@ public static class OperatingSystemDataUtility
         // so query the bios instance.
 
         collection = Wmi.Query(className: "Win32_BIOS");
-        if (collection?.FirstOrDefault() is not { } computerSystemProductClass)
+        if (collection?.FirstOrDefault() is not { } biosClass)
             return;
 
         // get serial
 
-        serialValue = computerSystemProductClass["SerialNumber"].Value;
+        serialValue = biosClass["SerialNumber"].Value;
 
         if (serialValue is not null && (string)serialValue != "None")
         {
