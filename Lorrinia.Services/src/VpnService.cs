@@ -48,7 +48,7 @@ namespace Lorrinia.Services
         private readonly SemaphoreSlim _isConnectingSemaphore = new(1, 1);
         private readonly SemaphoreSlim _connectSemaphore = new(1, 1);
         private readonly IConfigurationService _configurationService;
-        private readonly IVpnConfigService _iVpnConfigService;
+        private readonly IVpnConfigService _vpnConfigService;
         private readonly INetworksService _networksService;
         private readonly INetworkMonitoringService _networkMonitoringService;
         private readonly IAuthService _authService;
@@ -232,7 +232,7 @@ namespace Lorrinia.Services
             _networksService = networksService;
             _networkMonitoringService = networkMonitoringService;
             _authService = authService;
-            _iVpnConfigService = vpnConfigService;
+            _vpnConfigService = vpnConfigService;
             _socketService = socketService;
             _ipService = ipService;
             _updateService = updateService;
@@ -602,7 +602,7 @@ namespace Lorrinia.Services
                 switch (VpnProtocol)
                 {
                     case VpnProtocol.WireGuard:
-                        (string fileFullPath, string privateIp) = await _iVpnConfigService.PrepareWireGuardConfigAsync(signInContext, networkId, gateway.Id, fileName);
+                        (string fileFullPath, string privateIp) = await _vpnConfigService.PrepareWireGuardConfigAsync(signInContext, networkId, gateway.Id, fileName);
                         // The returned private IP is applied before the refusal check, so a
                         // refusal also passes whatever value came back.
                         _ipService.RefreshPrivateIp(privateIp);
@@ -617,7 +617,7 @@ namespace Lorrinia.Services
                         _ = EnforceWireGuardHandshakeDeadlineAsync(_connectCts.Token);
                         break;
                     case VpnProtocol.OpenVpn:
-                        OpenVpnConfig configOpenVpn = await _iVpnConfigService.PrepareOpenVPNConfigAsync(signInContext, networkId, gateway.Id, fileName);
+                        OpenVpnConfig configOpenVpn = await _vpnConfigService.PrepareOpenVPNConfigAsync(signInContext, networkId, gateway.Id, fileName);
                         if (configOpenVpn == null)
                         {
                             await HandleRefusedConfigAsync("OpenVPN");
