@@ -42,10 +42,10 @@ namespace Lorrinia.Services
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
-        /// _isConnectingSemaphore serializes revocation handling and waits; _connectSemaphore never
+        /// _revocationSemaphore serializes revocation handling and waits; _connectSemaphore never
         /// waits (see ConnectAsync).
         /// </summary>
-        private readonly SemaphoreSlim _isConnectingSemaphore = new(1, 1);
+        private readonly SemaphoreSlim _revocationSemaphore = new(1, 1);
         private readonly SemaphoreSlim _connectSemaphore = new(1, 1);
         private readonly IConfigurationService _configurationService;
         private readonly IVpnConfigService _vpnConfigService;
@@ -1372,7 +1372,7 @@ namespace Lorrinia.Services
         {
             // Waits its turn, unlike _connectSemaphore, so revocation events are handled one by
             // one and none is dropped.
-            await _isConnectingSemaphore.WaitAsync();
+            await _revocationSemaphore.WaitAsync();
             try
             {
                 if (!State.IsActive())
@@ -1405,7 +1405,7 @@ namespace Lorrinia.Services
             }
             finally
             {
-                _isConnectingSemaphore.Release();
+                _revocationSemaphore.Release();
             }
         }
 
