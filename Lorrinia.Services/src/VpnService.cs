@@ -93,7 +93,7 @@ namespace Lorrinia.Services
 
         // The in-flight dial, as (network the Connect was for, when it was issued). A second Connect for
         // the same network within the time bound is ignored instead of cancelling it.
-        private static readonly TimeSpan _connectAttemptWindow = TimeSpan.FromSeconds(30);
+        private static readonly TimeSpan _connectAttemptWindow = TimeSpan.FromSeconds(ApplicationConstants.ConnectionTimeoutSeconds);
         private (Guid networkId, DateTime issuedAt)? _inFlightConnect;
 
         // The tunnel currently being torn down was cancelled by our own reconnect, not failed by its
@@ -281,7 +281,7 @@ namespace Lorrinia.Services
         {
             // Acts only when a "Lorrinia" adapter of this type, described as a WireGuard tunnel,
             // already exists at launch.
-            if (NetworkInterface.GetAllNetworkInterfaces().Where(i => i.NetworkInterfaceType == (NetworkInterfaceType)53).Where(i => i.Name == "Lorrinia").Where(i => i.Description == "WireGuard Tunnel").FirstOrDefault() == null)
+            if (NetworkInterface.GetAllNetworkInterfaces().Where(i => i.NetworkInterfaceType == (NetworkInterfaceType)ApplicationConstants.VpnAdapterType).Where(i => i.Name == "Lorrinia").Where(i => i.Description == "WireGuard Tunnel").FirstOrDefault() == null)
             {
                 return;
             }
@@ -505,7 +505,7 @@ namespace Lorrinia.Services
                 var gateway = CurrentNetwork.GetFastestGateway(_exhaustedGatewayIds);
                 // A usable candidate whose RTT is null or at least 1000000 counts as unmeasured,
                 // and all gateways are measured again before choosing.
-                bool needsRetest = CurrentNetwork.Gateways?.Any(g => g?.Id != null && g.IsActive() && !_exhaustedGatewayIds.Contains(g.Id) && (g.RoundtripTime is null || g.RoundtripTime >= 1000000L)) ?? false;
+                bool needsRetest = CurrentNetwork.Gateways?.Any(g => g?.Id != null && g.IsActive() && !_exhaustedGatewayIds.Contains(g.Id) && (g.RoundtripTime is null || g.RoundtripTime >= ApplicationConstants.UnreachableGatewayRtt)) ?? false;
                 if (needsRetest)
                 {
                     await _logger.LogInfoAsync("Gateway selection: a candidate has no measured latency — re-testing gateways (3× avg) before choosing");
@@ -1316,7 +1316,7 @@ namespace Lorrinia.Services
         {
             // On timeout the refresh is not cancelled; it keeps running in the background while
             // connecting goes ahead with the old config. This method never throws.
-            const int refreshTimeoutSeconds = 15;
+            const int refreshTimeoutSeconds = ApplicationConstants.ConfigChangeRefreshTimeoutSeconds;
             try
             {
                 var refresh = _networksService.RefreshAllNetworksAsync();
