@@ -53,7 +53,7 @@ public class NetworkMonitoringService : INetworkMonitoringService
         _lastCheckTime = DateTime.MinValue;
     }
 
-    private int _retryDelay = 5000;
+    private int _retryDelay = _initialRetryDelay;
     private const int _maxRetryDelay = 60000;
     private readonly object _stateLock = new object();
 
@@ -94,7 +94,7 @@ public class NetworkMonitoringService : INetworkMonitoringService
 
                     // While connected the poll runs every 5000 ms. After each failed check the
                     // delay doubles, 5000, 10000, 20000, 40000, and then stays at 60000.
-                    _retryDelay = isConnected ? 5000 : Math.Min(_retryDelay * 2, _maxRetryDelay);
+                    _retryDelay = isConnected ? _initialRetryDelay : Math.Min(_retryDelay * 2, _maxRetryDelay);
 
                     await Task.Delay(_retryDelay, token);
                 }
@@ -129,7 +129,7 @@ public class NetworkMonitoringService : INetworkMonitoringService
     {
         // A change to the network path resets the backoff, so the next poll falls back to the
         // short interval.
-        _retryDelay = 5000;
+        _retryDelay = _initialRetryDelay;
 
         NetworkPathChanged?.Invoke(this, EventArgs.Empty);
 
