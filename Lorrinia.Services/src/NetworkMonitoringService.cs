@@ -16,11 +16,11 @@ public class NetworkMonitoringService : INetworkMonitoringService
     /// <summary>
     /// The host names are taken from the probe URLs, in the same order.
     /// </summary>
-    public IReadOnlyList<string> ProbeHosts => _pingHosts;
+    public IReadOnlyList<string> ProbeHosts => _probeHosts;
 
     #region Fields
 
-    private string[] _pingHosts;
+    private string[] _probeHosts;
     private const int _probeTimeout = 5000;
     private bool _wasConnected;
 
@@ -46,7 +46,7 @@ public class NetworkMonitoringService : INetworkMonitoringService
 
     public NetworkMonitoringService()
     {
-        _pingHosts = _probeUrls
+        _probeHosts = _probeUrls
             .Select(url => new Uri(url).Host)
             .ToArray();
         _wasConnected = true;
