@@ -389,7 +389,7 @@ public class NetworksService : INetworksService, INotifyPropertyChanged, IReleas
 
                 // Prune networks whose gateways were all deactivated upstream. Gateways
                 // are cleared first so a stale reference to a removed model holds none.
-                var clearedAllGatewaysId = false;
+                var selectedNetworkPruned = false;
                 for (var i = Networks.Count - 1; i >= 0; i--)
                 {
                     if (!inactiveIds.Contains(Networks[i].Id)) continue;
@@ -399,7 +399,7 @@ public class NetworksService : INetworksService, INotifyPropertyChanged, IReleas
                     prunedGatewayIds.AddRange(Networks[i].Gateways.Where(g => g?.Id != null).Select(g => g.Id));
                     Networks[i].Gateways.Clear();
                     if (_selectedNetwork != null && Networks[i].Id == _selectedNetwork.Id)
-                        clearedAllGatewaysId = true;
+                        selectedNetworkPruned = true;
                     Networks.RemoveAt(i);
                     needsFileSync = true;
                 }
@@ -411,14 +411,14 @@ public class NetworksService : INetworksService, INotifyPropertyChanged, IReleas
                     prunedGatewayIds.AddRange(QuickAccessNetworks[i].Gateways.Where(g => g?.Id != null).Select(g => g.Id));
                     QuickAccessNetworks[i].Gateways.Clear();
                     if (_selectedNetwork != null && QuickAccessNetworks[i].Id == _selectedNetwork.Id)
-                        clearedAllGatewaysId = true;
+                        selectedNetworkPruned = true;
                     QuickAccessNetworks.RemoveAt(i);
                     needsFileSync = true;
                 }
 
                 // Keep the currently-selected network — if it was pruned, fall
                 // back to the first surviving network (quick-access prioritised).
-                if (clearedAllGatewaysId)
+                if (selectedNetworkPruned)
                 {
                     // If no network with an active gateway remains, the selection stays on the
                     // pruned model.
