@@ -675,9 +675,7 @@ public class NetworksService : INetworksService, INotifyPropertyChanged, IReleas
 
         if (SelectedNetwork == null)
         {
-            var defaultNetwork = QuickAccessNetworks.FirstOrDefault() ?? Networks.FirstOrDefault();
-
-            SelectedNetwork = defaultNetwork;
+            SelectedNetwork = QuickAccessNetworks.FirstOrDefault() ?? Networks.FirstOrDefault();
         }
     }
 
