@@ -82,8 +82,7 @@ public class VpnConfigService : IVpnConfigService
             GatewayId = gatewayId
         };
 
-        var vpnConfig = await NetworkRepository.GetVpnConfigAsync(context, networkContext, protocol);
-        return vpnConfig;
+        return await NetworkRepository.GetVpnConfigAsync(context, networkContext, protocol);
     }
 
     private static int? GetAvailablePort()
