@@ -53,7 +53,7 @@ public class AlwaysOnService : IAlwaysOnService
         _initialized = true;
         _wirelessNetworksService.ConnectedNetworkChanged += OnConditionsChanged;
         _configurationService.AlwaysOnParametersChanged += OnConditionsChanged;
-        _networkMonitoringService.InternetConnectionStateChaged += OnInternetConnectionStateChanged;
+        _networkMonitoringService.InternetConnectionStateChanged += OnInternetConnectionStateChanged;
         _networksService.SelectedNetworkChanged += OnConditionsChanged;
         Evaluate();
     }
@@ -65,7 +65,7 @@ public class AlwaysOnService : IAlwaysOnService
         _initialized = false;
         _wirelessNetworksService.ConnectedNetworkChanged -= OnConditionsChanged;
         _configurationService.AlwaysOnParametersChanged -= OnConditionsChanged;
-        _networkMonitoringService.InternetConnectionStateChaged -= OnInternetConnectionStateChanged;
+        _networkMonitoringService.InternetConnectionStateChanged -= OnInternetConnectionStateChanged;
         _networksService.SelectedNetworkChanged -= OnConditionsChanged;
         SetForcedConnectionState(false);
     }

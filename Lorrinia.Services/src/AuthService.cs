@@ -74,7 +74,7 @@ public class AuthService(IConfigurationService configurationService, INotificati
                 SetState(AuthState.None);
                 return;
             case RefreshTokenResult.NetworkUnavailable:
-                _networkMonitoringService.InternetConnectionStateChaged += RefreshWhenOnline;
+                _networkMonitoringService.InternetConnectionStateChanged += RefreshWhenOnline;
                 break;
         }
         await SignInAsync(context);
@@ -105,7 +105,7 @@ public class AuthService(IConfigurationService configurationService, INotificati
             await Step("report sign-out", () => AuthRepository.SignOutDeviceAsync(context));
 
         _signedInCts?.SafeCancel();
-        _networkMonitoringService.InternetConnectionStateChaged -= RefreshWhenOnline;
+        _networkMonitoringService.InternetConnectionStateChanged -= RefreshWhenOnline;
         await Step("release always-on", () => ServiceLocator.GetAlwaysOnService().Release());
         await Step("disconnect VPN", () =>
         {
@@ -206,7 +206,7 @@ public class AuthService(IConfigurationService configurationService, INotificati
         if (!online || _context is not { } context)
             return;
 
-        _networkMonitoringService.InternetConnectionStateChaged -= RefreshWhenOnline;
+        _networkMonitoringService.InternetConnectionStateChanged -= RefreshWhenOnline;
         switch (await AuthRepository.RefreshTokenAsync(context))
         {
             case RefreshTokenResult.Success:
@@ -216,7 +216,7 @@ public class AuthService(IConfigurationService configurationService, INotificati
                 await SignOutAsync();
                 break;
             default:
-                _networkMonitoringService.InternetConnectionStateChaged += RefreshWhenOnline;
+                _networkMonitoringService.InternetConnectionStateChanged += RefreshWhenOnline;
                 break;
         }
     }

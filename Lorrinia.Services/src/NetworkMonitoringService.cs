@@ -39,7 +39,7 @@ public class NetworkMonitoringService : INetworkMonitoringService
 
     #region Events
 
-    public event EventHandler<bool>? InternetConnectionStateChaged;
+    public event EventHandler<bool>? InternetConnectionStateChanged;
     public event EventHandler? NetworkPathChanged;
 
     #endregion
@@ -90,7 +90,7 @@ public class NetworkMonitoringService : INetworkMonitoringService
                         _wasConnected = isConnected;
                     }
                     if (flipped)
-                        InternetConnectionStateChaged?.Invoke(this, isConnected);
+                        InternetConnectionStateChanged?.Invoke(this, isConnected);
 
                     // While connected the poll runs every 5000 ms. After each failed check the
                     // delay doubles, 5000, 10000, 20000, 40000, and then stays at 60000.
@@ -188,7 +188,7 @@ public class NetworkMonitoringService : INetworkMonitoringService
             }
 
             if (wasConnected)
-                InternetConnectionStateChaged?.Invoke(this, false);
+                InternetConnectionStateChanged?.Invoke(this, false);
         });
     }
 

@@ -99,7 +99,7 @@ public class NetworksService : INetworksService, INotifyPropertyChanged, IReleas
         _socketService.FirewallEvent += OnFirewallEvent;
         _socketService.RemoveNetworkEvent += (s, eventType) => OnRemovedNetworkSocketEvent(eventType);
         _socketService.VpnConfigChangedEvent += (s, eventType) => OnVpnConfigChanged(eventType);
-        _networkMonitoringService.InternetConnectionStateChaged += OnInternetConnectionStateChanged;
+        _networkMonitoringService.InternetConnectionStateChanged += OnInternetConnectionStateChanged;
         _lastSynchronizationSuccessful = false;
         Networks = new ObservableCollection<NetworkModel>();
         QuickAccessNetworks = new ObservableCollection<NetworkModel>();

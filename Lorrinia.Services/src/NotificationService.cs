@@ -43,7 +43,7 @@ namespace Lorrinia.Services
             _releaseEvent = new(false);
             _semaphore = new(1, 1);
             _networkMonitoringService = networkMonitoringService;
-            _networkMonitoringService.InternetConnectionStateChaged += OnInternetConnectionStateChaged;
+            _networkMonitoringService.InternetConnectionStateChanged += OnInternetConnectionStateChaged;
         }
 
         /// <summary>

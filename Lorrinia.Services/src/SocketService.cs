@@ -68,7 +68,7 @@ public class SocketService : ISocketService
         SystemEvents.PowerModeChanged += OnPowerModeChanged;
 
         // re-establish the socket when the network comes back or the network path changes
-        _networkMonitoringService.InternetConnectionStateChaged += OnInternetStateChangedForSocket;
+        _networkMonitoringService.InternetConnectionStateChanged += OnInternetStateChangedForSocket;
         _networkMonitoringService.NetworkPathChanged += OnNetworkPathChangedForSocket;
     }
 

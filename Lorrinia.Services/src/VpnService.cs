@@ -259,7 +259,7 @@ namespace Lorrinia.Services
             _networksService.SelectedNetworkChanged += OnSelectedNetworkChanged;
             _networksService.NetworkDisconnectRequired += OnNetworkDisconnectRequested;
             _configurationService.ProtocolChanged += OnProtocolChanged;
-            _networkMonitoringService.InternetConnectionStateChaged += OnInternetConnectionStateChanged;
+            _networkMonitoringService.InternetConnectionStateChanged += OnInternetConnectionStateChanged;
             _networkMonitoringService.NetworkPathChanged += OnNetworkPathChanged;
 
             // Not awaited; route learning runs in the background.

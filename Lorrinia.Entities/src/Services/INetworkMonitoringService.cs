@@ -10,7 +10,7 @@ public interface INetworkMonitoringService
     void StartMonitoring();
     void StopMonitoring();
     Task<bool> CheckInternetConnectionAsync(bool useCache = false);
-    event EventHandler<bool>? InternetConnectionStateChaged;
+    event EventHandler<bool>? InternetConnectionStateChanged;
     event EventHandler? NetworkPathChanged;
     /// <summary>
     /// Hosts probed to decide whether internet is reachable.

@@ -172,13 +172,13 @@ public class NotificationServiceTests
 {
     private sealed class Connectivity(bool online) : INetworkMonitoringService
     {
-        public event EventHandler<bool>? InternetConnectionStateChaged;
+        public event EventHandler<bool>? InternetConnectionStateChanged;
         public event EventHandler? NetworkPathChanged { add { } remove { } }
         public IReadOnlyList<string> ProbeHosts => [];
         public void StartMonitoring() { }
         public void StopMonitoring() { }
         public Task<bool> CheckInternetConnectionAsync(bool useCache = false) => Task.FromResult(online);
-        public void GoOffline() => InternetConnectionStateChaged?.Invoke(this, false);
+        public void GoOffline() => InternetConnectionStateChanged?.Invoke(this, false);
     }
 
     private static NotificationContext Notice(string message) => new() { Message = message, Type = NotificationType.Warning };
@@ -225,14 +225,14 @@ public class NotificationServiceTests
         notifications.NotificationRaised += (_, _) => raised.Release();
 
         // Offline with nothing shown: Close releases nothing, and the network-down notice stays.
-        network.InternetConnectionStateChaged += Raise.Event<EventHandler<bool>>(network, false);
+        network.InternetConnectionStateChanged += Raise.Event<EventHandler<bool>>(network, false);
         notifications.SendNotification(new NotificationContext { Message = "next", Type = NotificationType.Warning });
         notifications.SendNotification(new NotificationContext { Message = "last", Type = NotificationType.Warning });
         Assert.True(await raised.WaitAsync(TimeSpan.FromSeconds(5)));
         Assert.False(await raised.WaitAsync(1000));
 
         // Back online the notice ends through its token; the user's close then ends the next one.
-        network.InternetConnectionStateChaged += Raise.Event<EventHandler<bool>>(network, true);
+        network.InternetConnectionStateChanged += Raise.Event<EventHandler<bool>>(network, true);
         Assert.True(await raised.WaitAsync(TimeSpan.FromSeconds(5)));
         notifications.OnNotificationClosedByUser();
         Assert.True(await raised.WaitAsync(TimeSpan.FromSeconds(5)));
