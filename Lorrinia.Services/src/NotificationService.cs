@@ -43,7 +43,7 @@ namespace Lorrinia.Services
             _releaseEvent = new(false);
             _semaphore = new(1, 1);
             _networkMonitoringService = networkMonitoringService;
-            _networkMonitoringService.InternetConnectionStateChanged += OnInternetConnectionStateChaged;
+            _networkMonitoringService.InternetConnectionStateChanged += OnInternetConnectionStateChanged;
         }
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace Lorrinia.Services
         /// <summary>
         /// Handles the internet connection state change event
         /// </summary>
-        private void OnInternetConnectionStateChaged(object? sender, bool e)
+        private void OnInternetConnectionStateChanged(object? sender, bool e)
         {
             if (!e)
             {
